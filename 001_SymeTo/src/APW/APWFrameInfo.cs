@@ -1,0 +1,9 @@
+namespace SymeTo.APW
+{
+    public class APWFrameInfo
+    {
+        public uint addrImageInfo;
+        public ushort lenImage;
+        public uint addrActioInfo;
+    }
+}

@@ -1,0 +1,8 @@
+namespace evvoria
+{
+    class APCMD
+    {
+        int apcmdtype = 0;
+        string mac;
+    }
+}
