@@ -13,6 +13,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using evvoria;
+using EvtStruct = BribeDor.Public.EvtStruct;
 
 namespace BribeDor
 {
@@ -858,7 +859,7 @@ namespace BribeDor
 
             IntPtr intptrmac = Marshal.AllocCoTaskMem(defaultmac.Length);
             Marshal.Copy(defaultmac, 0, intptrmac, defaultmac.Length);
-            int ret = AF_DoAction(0, (int)AFA_ACTION_TYPE.AFA_SetUserID, param2, bytes.Length);
+            int ret = AF_DoAction(0, (int)AFA_ACTION_TYPE.AFA_SetID, param2, bytes.Length);
             Marshal.FreeCoTaskMem(param2);
             Marshal.FreeCoTaskMem(intptrmac);
 
@@ -929,7 +930,7 @@ namespace BribeDor
 
                 IntPtr param2 = Marshal.AllocCoTaskMem(data.Length);
                 Marshal.Copy(data, 0, param2, data.Length);
-                int ret = AF_DoAction(maclong, (int)AFA_ACTION_TYPE.AFA_Update_Request, param2, data.Length);
+                int ret = AF_DoAction(maclong, (int)AFA_ACTION_TYPE.AFA_StartUpdateFW, param2, data.Length);
 
                 Marshal.FreeCoTaskMem(param2);
             }
@@ -1381,7 +1382,7 @@ namespace BribeDor
 
         private void requestOTASize(ulong lmac)
         {
-            int ret = AF_DoAction(lmac, (int)AFA_ACTION_TYPE.AFA_Update_GetSize, IntPtr.Zero, 0);
+            int ret = AF_DoAction(lmac, (int)AFA_ACTION_TYPE.AFA_GetOTASize, IntPtr.Zero, 0);
         }
 
         public void requestSetWorkingModeOTA(string mac)

@@ -87,7 +87,7 @@ namespace evvoria
 
         private string getName()
         {
-            string name = QueryString["name"];
+            string name = Context.QueryString["name"];
             return !name.IsNullOrEmpty() ? name : _prefix + getNumber();
         }
 
@@ -99,13 +99,14 @@ namespace evvoria
         protected override void OnOpen()
         {
             bClose = false;
+            timerTask = System.Threading.Tasks.Task.Run(() => p());
         }
 
         private void p()
         {
             while (!bClose)
             {
-                bool x = this.Ping();
+                bool x = Context.WebSocket.Ping();
                 if (x == false)
                 {
                     pingFailTimes++;
@@ -119,7 +120,7 @@ namespace evvoria
                     //通知断开连接and取消定时查询
                     Console.WriteLine(macstring + " timeout");
 
-                    this.Close();
+                    Context.WebSocket.Close();
                 }
                 System.Threading.Thread.Sleep(1000);
             }

@@ -1,0 +1,95 @@
+using BribeDor;
+using BribeDor.Public;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using WebSocketSharp;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>One PenCtrl per process: started once, its events recorded for every test.</summary>
+    public class PenHarness : AF_IPenEvent, AF_IPortMsg
+    {
+        public const int Port = 8080;
+        public static readonly PenHarness Instance = new PenHarness();
+        public readonly PenCtrl Ctrl;
+        readonly List<(string id, object kind, object obj)> events = new List<(string, object, object)>();
+
+        PenHarness()
+        {
+            Ctrl = PenCtrl.Instance;
+            Ctrl.AF_SetPenEventListener(this);
+            Ctrl.AF_SetPortMsgListener(this);
+            Ctrl.AFAP_Init(Port);
+        }
+
+        public void OnReceivedMessage(string id, AFE_EVENT_TYPE eventType, object eventObj) { lock (events) events.Add((id, eventType, eventObj)); }
+        public void OnReceivedPortMessage(string id, AFPortMsgType msgType, string jsonString) { lock (events) events.Add((id, msgType, jsonString)); }
+
+        /// <summary>The events of one pen and kind so far, waiting up to timeoutMs for at least count.</summary>
+        public List<object> Wait(string mac, object kind, int count = 1, int timeoutMs = 5000)
+        {
+            var until = DateTime.Now.AddMilliseconds(timeoutMs);
+            while (true)
+            {
+                List<object> got;
+                lock (events) got = events.Where(e => e.id == mac && e.kind.Equals(kind)).Select(e => e.obj).ToList();
+                if (got.Count >= count || DateTime.Now > until) return got;
+                Thread.Sleep(20);
+            }
+        }
+    }
+
+    /// <summary>A pen played over WebSocket, as the pen device would talk to the SDK.</summary>
+    public class TestPen : IDisposable
+    {
+        public readonly string Mac;
+        public readonly WebSocket Socket;
+        public readonly BlockingCollection<byte[]> Commands = new BlockingCollection<byte[]>();
+
+        public TestPen(string mac, bool hello = true)
+        {
+            Mac = mac;
+            Socket = new WebSocket("ws://127.0.0.1:" + PenHarness.Port + "/Echo");
+            Socket.OnMessage += (s, e) => Commands.Add(e.RawData);
+            // AFAP_Init starts the server on a task of its own: the first pen may come before it listens.
+            for (int i = 0; i < 50 && Socket.ReadyState != WebSocketState.Open; i++)
+            {
+                if (i > 0) Thread.Sleep(100);
+                Socket.Connect();
+            }
+            Assert.Equal(WebSocketState.Open, Socket.ReadyState);
+            if (hello)
+            {
+                int before = PenHarness.Instance.Wait(mac, AFPortMsgType.PEN_CONNECTION_SUCCESS, 0).Count;
+                Socket.Send(new byte[] { 0xab, 0xba }.Concat(MacBytes).ToArray());
+                Assert.Equal(before + 1, PenHarness.Instance.Wait(mac, AFPortMsgType.PEN_CONNECTION_SUCCESS, before + 1).Count);
+            }
+        }
+
+        public byte[] MacBytes => Mac.Split(':').Select(b => Convert.ToByte(b, 16)).ToArray();
+
+        /// <summary>Sends [event code][packed struct] as the stand-in driver reads it.</summary>
+        public void Send(AFE_EVENT_TYPE code, params byte[] payload) => Socket.Send(new[] { (byte)code }.Concat(payload).ToArray());
+
+        public static byte[] Dot(ushort x, ushort y, uint page, byte type, ushort pr = 100, uint reserved1 = 0) =>
+            BitConverter.GetBytes(x).Concat(BitConverter.GetBytes(y)).Concat(BitConverter.GetBytes(page))
+                .Concat(new byte[6]).Concat(BitConverter.GetBytes(reserved1)).Concat(new[] { type }).Concat(BitConverter.GetBytes(pr)).ToArray();
+
+        /// <summary>The next command whose first byte is action, or null after timeoutMs.</summary>
+        public byte[] Next(int action, int timeoutMs = 5000)
+        {
+            var until = DateTime.Now.AddMilliseconds(timeoutMs);
+            while (Commands.TryTake(out var c, Math.Max(0, (int)(until - DateTime.Now).TotalMilliseconds)))
+                if (c[0] == action) return c;
+            return null;
+        }
+
+        public void Dispose() => ((IDisposable)Socket).Dispose();
+    }
+}
