@@ -1,5 +1,9 @@
 using BribeDor;
 using BribeDor.Public;
+using BribeDor.Public.EvtStruct;
+using evvoria;
+using System.IO;
+using System.Runtime.InteropServices;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -7,13 +11,15 @@ using System.Linq;
 using System.Threading;
 using WebSocketSharp;
 using Xunit;
+using Xunit.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("Tests.LastCollectionOrderer", "Tests")]
 
 namespace Tests
 {
     /// <summary>One PenCtrl per process: started once, its events recorded for every test.</summary>
-    public class PenHarness : AF_IPenEvent, AF_IPortMsg
+    public class PenHarness : AF_IPenEvent, AF_IPortMsg, AF_IAFPenUpdaterReport
     {
         public const int Port = 8080;
         public static readonly PenHarness Instance = new PenHarness();
@@ -22,14 +28,41 @@ namespace Tests
 
         PenHarness()
         {
+            File.Delete("PenMulti.db");
+            File.Delete("PenMulti-log.db");
             Ctrl = PenCtrl.Instance;
             Ctrl.AF_SetPenEventListener(this);
             Ctrl.AF_SetPortMsgListener(this);
+            Ctrl.AFAP_SetUpdaterListener(this);
             Ctrl.AFAP_Init(Port);
         }
 
-        public void OnReceivedMessage(string id, AFE_EVENT_TYPE eventType, object eventObj) { lock (events) events.Add((id, eventType, eventObj)); }
+        public unsafe void OnReceivedMessage(string id, AFE_EVENT_TYPE eventType, object eventObj)
+        {
+            // The version bytes live only as long as the driver's call: copy them now.
+            if (eventObj is AFEGetVersion_ v)
+            {
+                var bytes = new byte[v.count];
+                Marshal.Copy((IntPtr)v.version, bytes, 0, v.count);
+                eventObj = bytes;
+            }
+            lock (events) events.Add((id, eventType, eventObj));
+        }
+        public void onStatus(ulong id, AFOTAUpdaterStatus status, int progress) { lock (events) events.Add((Util.LongMac2String(id), status, progress)); }
         public void OnReceivedPortMessage(string id, AFPortMsgType msgType, string jsonString) { lock (events) events.Add((id, msgType, jsonString)); }
+
+        /// <summary>Every event of one pen so far, in order: (kind, object).</summary>
+        public List<(object kind, object obj)> Events(string mac)
+        {
+            lock (events) return events.Where(e => e.id == mac).Select(e => (e.kind, e.obj)).ToList();
+        }
+
+        public static void Until(Func<bool> condition, int timeoutMs = 5000)
+        {
+            var until = DateTime.Now.AddMilliseconds(timeoutMs);
+            while (!condition() && DateTime.Now < until) Thread.Sleep(20);
+            Assert.True(condition());
+        }
 
         /// <summary>The events of one pen and kind so far, waiting up to timeoutMs for at least count.</summary>
         public List<object> Wait(string mac, object kind, int count = 1, int timeoutMs = 5000)
@@ -90,6 +123,16 @@ namespace Tests
             return null;
         }
 
+        /// <summary>Two seconds after it connects, the SDK asks the pen for its dots count: from then on it is settled.</summary>
+        public void WaitSettled() => Assert.NotNull(Next(7, 4000));
+
         public void Dispose() => ((IDisposable)Socket).Dispose();
+    }
+
+    /// <summary>Runs the collection named "Last" after every other (AFAP_free stops the shared pen server).</summary>
+    public class LastCollectionOrderer : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
+            collections.OrderBy(c => c.DisplayName == "Last" ? 1 : 0);
     }
 }

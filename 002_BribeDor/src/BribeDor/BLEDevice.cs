@@ -174,6 +174,7 @@ namespace BribeDor
                 var sections = new EntitySectionCollection(l);
                 var newDevice = new EntityDeviceInfo(Util.LongMac2String(longmac), sections, cnt);
                 col.Insert(newDevice);
+                mEntityDeviceInfo = newDevice;
                 mEntitySectionCollection = sections;
             }
             else
