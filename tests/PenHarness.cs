@@ -31,10 +31,16 @@ namespace Tests
             File.Delete("PenMulti.db");
             File.Delete("PenMulti-log.db");
             Ctrl = PenCtrl.Instance;
-            Ctrl.AF_SetPenEventListener(this);
-            Ctrl.AF_SetPortMsgListener(this);
+            Attach();
             Ctrl.AFAP_SetUpdaterListener(this);
             Ctrl.AFAP_Init(Port);
+        }
+
+        /// <summary>Takes the SDK's listeners back (the program's window takes them when it starts).</summary>
+        public void Attach()
+        {
+            Ctrl.AF_SetPenEventListener(this);
+            Ctrl.AF_SetPortMsgListener(this);
         }
 
         public unsafe void OnReceivedMessage(string id, AFE_EVENT_TYPE eventType, object eventObj)
@@ -100,10 +106,12 @@ namespace Tests
             if (hello)
             {
                 int before = PenHarness.Instance.Wait(mac, AFPortMsgType.PEN_CONNECTION_SUCCESS, 0).Count;
-                Socket.Send(new byte[] { 0xab, 0xba }.Concat(MacBytes).ToArray());
+                SendHello();
                 Assert.Equal(before + 1, PenHarness.Instance.Wait(mac, AFPortMsgType.PEN_CONNECTION_SUCCESS, before + 1).Count);
             }
         }
+
+        public void SendHello() => Socket.Send(new byte[] { 0xab, 0xba }.Concat(MacBytes).ToArray());
 
         public byte[] MacBytes => Mac.Split(':').Select(b => Convert.ToByte(b, 16)).ToArray();
 

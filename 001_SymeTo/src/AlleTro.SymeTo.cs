@@ -1,13 +1,7 @@
 using BribeDor.Public.EvtStruct;
 using SymeTo.APW;
-using iText.IO.Image;
 using iText.Kernel.Geom;
 using iText.Kernel.Pdf;
-using iText.Kernel.Pdf.Canvas.Parser;
-using iText.Kernel.Pdf.Canvas.Parser.Listener;
-using iText.Kernel.Pdf.Extgstate;
-using iText.Layout;
-using iText.Layout.Element;
 using LiteDB;
 using Microsoft.CSharp.RuntimeBinder;
 using MyScript.Certificate;

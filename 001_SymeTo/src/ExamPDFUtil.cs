@@ -1,11 +1,6 @@
 using MyScript.IInk;
 using iText.Kernel.Pdf;
-using iText.Layout;
-using iText.Layout.Element;
-using iText.IO.Image;
-using iText.IO;
 using System.Windows.Forms;
-using iText.Kernel.Events;
 
 namespace SymeTo
 {

@@ -143,7 +143,7 @@ namespace SymeTo
 			// Group scores are collected first so that Question actions find their group whatever
 			// their order.
 			for (int i = 0; i < mFPage.mAPWPageInfo.shapes.Count; i++) {
-				if (mFPage.mAPWPageInfo.actions[i].actionType == (ushort)APWFile.APWActionType.APWActionTypeScoreGroup) {
+				if (mFPage.mAPWPageInfo.actions[i].actionType == (ushort)APWFile.APWActionType.APWActionTypeScoreWeight) {
 					groupIdToScore.Add((uint)mFPage.mAPWPageInfo.actions[i].actionGroupNum, (uint)mFPage.mAPWPageInfo.actions[i].actionScore);
 				}
 			}
@@ -153,8 +153,9 @@ namespace SymeTo
 			for (int i = 0; i < mFPage.mAPWPageInfo.shapes.Count; i++)
 			{
 
-				// Drops the previous box's ink so each box is recognised alone.
+				// Drops the previous box's ink and text so each box is recognised alone.
 				editor.Clear();
+				result = null;
 
 				APWShape shape = mFPage.mAPWPageInfo.shapes[i];
 				APWAction action = mFPage.mAPWPageInfo.actions[i];
@@ -317,7 +318,7 @@ namespace SymeTo
 				if (result != null && !"".Equals(result) && i < mFPage.mAPWPageInfo.actions.Count) {
 					recogObj.ans =  mFPage.mAPWPageInfo.actions[i].actionTextContent;
 					recogObj.recogResult = result;
-					if (action.actionType == (ushort)APWFile.APWActionType.APWActionTypeScoreGroup && targetPenPrensenter.isTeacher()) {
+					if (action.actionType == (ushort)APWFile.APWActionType.APWActionTypeScoreWeight && targetPenPrensenter.isTeacher()) {
 						int score = 0;
 						int.TryParse(result, out score);
 						if (score != 0) {
@@ -330,9 +331,9 @@ namespace SymeTo
 				// 0. A group number with no ScoreGroup entry, other than 0, throws
 				// KeyNotFoundException.
 				if (recogObj.bPass) {
-					if (action.actionType == (ushort)APWFile.APWActionType.APWActionTypeQuestion) {
+					if (action.actionType == (ushort)APWFile.APWActionType.APWActionTypeText) {
 						recogObj.score = (ushort)groupIdToScore[(uint)action.actionGroupNum];
-					} else if (action.actionType == (ushort)APWFile.APWActionType.APWActionTypeFillIn) {
+					} else if (action.actionType == (ushort)APWFile.APWActionType.APWActionTypeTextOld) {
 						recogObj.score = (ushort)action.actionScore;
 					}
 					pageScoreSum += recogObj.score;
@@ -345,9 +346,9 @@ namespace SymeTo
 			// was added per shape, so i also indexes actions.
 			for (int i = 0; i < recogList.Count; i++) {
 				var action = mFPage.mAPWPageInfo.actions[i];
-				if (action.actionType == (ushort)APWFile.APWActionType.APWActionTypeQuestion) {
+				if (action.actionType == (ushort)APWFile.APWActionType.APWActionTypeText) {
 					recogList[i].scoreWeight = (ushort)groupIdToScore[(uint)action.actionGroupNum];
-				} else if (action.actionType == (ushort)APWFile.APWActionType.APWActionTypeFillIn) {
+				} else if (action.actionType == (ushort)APWFile.APWActionType.APWActionTypeTextOld) {
 					recogList[i].scoreWeight = (ushort)action.actionScore;
 				}
 			}

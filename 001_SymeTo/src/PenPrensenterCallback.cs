@@ -1,6 +1,5 @@
 using SymeTo.APW;
 using SymeTo.NetworkModel;
-using SymeTo.Util;
 using Newtonsoft.Json;
 using System.Drawing.Imaging;
 using System.Windows.Forms;

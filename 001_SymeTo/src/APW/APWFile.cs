@@ -104,7 +104,7 @@ namespace SymeTo.APW
         {
             for (int i = 0; i < APWPageList[targetPageIndex].mAPWPageInfo.actions.Count; i++)
             {
-                if (APWPageList[targetPageIndex].mAPWPageInfo.actions[i].actionType == (ushort)APWAction.APWActionType.APWActionTypeAnswerEnd)
+                if (APWPageList[targetPageIndex].mAPWPageInfo.actions[i].actionType == (ushort)APWFile.APWActionType.APWActionTypeAnswerEnd)
                 {
                     RectangleF swipeRectf = new RectangleF((float)stroke.xStart, (float)stroke.yStart, (float)(stroke.xEnd - stroke.xStart), (float)(stroke.yEnd - stroke.yStart));
 
@@ -142,7 +142,7 @@ namespace SymeTo.APW
             // get score weight for everall group, and push score weight ino Dectionary [int:groupId, int:score]
             for(int i = 0; i < mFPage.mAPWPageInfo.shapes.Count; i++)
             {
-                if (mFPage.mAPWPageInfo.actions[i].actionType == (ushort)APWAction.APWActionType.APWActionTypeScoreWeight)
+                if (mFPage.mAPWPageInfo.actions[i].actionType == (ushort)APWFile.APWActionType.APWActionTypeScoreWeight)
                 {
                     weightDic.Add(mFPage.mAPWPageInfo.actions[i].actionGroupNum, mFPage.mAPWPageInfo.actions[i].actionScore);
                 }   
@@ -198,7 +198,7 @@ namespace SymeTo.APW
             // get score weight for everall group, and push score weight ino Dectionary [int:groupId, int:score]
             for (int i = 0; i < mFPage.mAPWPageInfo.shapes.Count; i++)
             {
-                if (mFPage.mAPWPageInfo.actions[i].actionType == (ushort)APWAction.APWActionType.APWActionTypeScoreWeight)
+                if (mFPage.mAPWPageInfo.actions[i].actionType == (ushort)APWFile.APWActionType.APWActionTypeScoreWeight)
                 {
                     weightDic.Add(mFPage.mAPWPageInfo.actions[i].actionGroupNum, mFPage.mAPWPageInfo.actions[i].actionScore);
                 }
@@ -217,11 +217,11 @@ namespace SymeTo.APW
                 {
                     recogResult[i].bPass = true;
 
-                    if(mAPWAction.actionType == (ushort)APWAction.APWActionType.APWActionTypeText)
+                    if(mAPWAction.actionType == (ushort)APWFile.APWActionType.APWActionTypeText)
                     {
                         recog.score = (ushort)weightDic[mAPWAction.actionGroupNum];
                     }
-                    else if (mAPWAction.actionType == (ushort)APWAction.APWActionType.APWActionTypeTextOld)
+                    else if (mAPWAction.actionType == (ushort)APWFile.APWActionType.APWActionTypeTextOld)
                     {
                         recog.score = mAPWAction.actionScore;
                     }

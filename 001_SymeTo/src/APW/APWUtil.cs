@@ -290,7 +290,7 @@ namespace SymeTo.APW
                         byte[] actionBy = bufferRaw;
                         mAPWAction.actionType = (ushort)APWUtil.ToUInt16(actionBy, 0);
 
-                        if (mAPWAction.actionType == (ushort)APWAction.APWActionType.APWActionTypeTextOld)
+                        if (mAPWAction.actionType == (ushort)APWFile.APWActionType.APWActionTypeTextOld)
                         {
                             bufferRaw = br.ReadBytes(14);
                             byte[] actionTextAll = bufferRaw;
@@ -314,8 +314,8 @@ namespace SymeTo.APW
 
                             mAPWAction.actionTextContent = actionStr;
                         }
-                        else if (mAPWAction.actionType == (ushort)APWAction.APWActionType.APWActionTypeExamId
-                            || mAPWAction.actionType == (ushort)APWAction.APWActionType.APWActionTypeExamName)
+                        else if (mAPWAction.actionType == (ushort)APWFile.APWActionType.APWActionTypeExamId
+                            || mAPWAction.actionType == (ushort)APWFile.APWActionType.APWActionTypeExamName)
                         {
                             bufferRaw = br.ReadBytes(4);
                             byte[] actionTextAll = bufferRaw;
@@ -329,14 +329,14 @@ namespace SymeTo.APW
                             }
 
                             bufferRaw = actionText;
-                            if (mAPWAction.actionType == (ushort)APWAction.APWActionType.APWActionTypeExamId)
+                            if (mAPWAction.actionType == (ushort)APWFile.APWActionType.APWActionTypeExamId)
                             {
                                 mAPWAction.actionTextProperty = APWPageInfo.APWActionTextProperty.APWActionTextPropertyNumber;
                             }
                             
                             mAPWAction.actionTextContent = actionStr;
                         }
-                        else if(mAPWAction.actionType == (ushort)APWAction.APWActionType.APWActionTypeScoreWeight)
+                        else if(mAPWAction.actionType == (ushort)APWFile.APWActionType.APWActionTypeScoreWeight)
                         {
                             bufferRaw = br.ReadBytes(4);
                             byte[] actionTextAll = bufferRaw;                            
@@ -345,7 +345,7 @@ namespace SymeTo.APW
                             mAPWAction.actionGroupNum = APWUtil.ToUInt16(actionTextAll, 0);
                             mAPWAction.actionScore = APWUtil.ToUInt16(actionTextAll, 2);
                         }
-                        else if (mAPWAction.actionType == (ushort)APWAction.APWActionType.APWActionTypeText)
+                        else if (mAPWAction.actionType == (ushort)APWFile.APWActionType.APWActionTypeText)
                         {
                             bufferRaw = br.ReadBytes(14);
                             byte[] actionTextAll = bufferRaw;
