@@ -25,16 +25,18 @@ namespace Tests.SymeTo
                 var session = new EntityPenSession("AA:BB:CC:DD:EE:FF", 3, "E1", 1234567890123, new BsonArray(), strokes);
                 session.setAnswers(new List<string> { "12", "" });
                 EntityPenSession.getCollection(db).Insert(session);
-                var read = EntityPenSession.getCollection(db).FindById(session.Id);
+                var answers = new EntityAnswerCollection { new EntityAnswer(0.1, 0.2, 0.3, 0.4, "A", 0x11, 4, 5) };
+                var record = new EntityAnswerRecord("AA:BB:CC:DD:EE:FF", "E1", 2, 42, 4961, 7016, answers);
+                EntityAnswerRecord.getCollection(db).Insert(record);
+
+                // each kind reads back whole from its own collection, with the other stored beside it
+                var read = EntityPenSession.getCollection(db).FindAll().Single();
                 Assert.Equal(("AA:BB:CC:DD:EE:FF", 3, "E1", 1234567890123L), (read.Mac, read.Page, read.ExamID, read.CreatedTs));
                 Assert.Equal(new[] { "12", "" }, read.Answers.Select(a => a.AsString));
                 Assert.Equal(new[] { (3, 99L, 2), (3, 100L, 1) }, read.Boundary.Select(s => (s.Page, s.StrokeEndTimestamp, s.Boundary.Count)));
                 Assert.Equal(new[] { (4, 5, 6) }, read.Boundary[0].Boundary.Skip(1).Select(p => (p.x, p.y, p.pr)));
 
-                var answers = new EntityAnswerCollection { new EntityAnswer(0.1, 0.2, 0.3, 0.4, "A", 0x11, 4, 5) };
-                var record = new EntityAnswerRecord("AA:BB:CC:DD:EE:FF", "E1", 2, 42, 4961, 7016, answers);
-                EntityAnswerRecord.getCollection(db).Insert(record);
-                var back = EntityAnswerRecord.getCollection(db).FindById(record.Id);
+                var back = EntityAnswerRecord.getCollection(db).FindAll().Single();
                 Assert.Equal(("E1", 2, 42L, 4961, 7016), (back.ExamID, back.Page, back.CreatedTs, back.PaperWidth, back.PaperHeight));
                 var a = back.Answers.Single();
                 Assert.Equal((0.1, 0.2, 0.3, 0.4, "A", 0x11, 4, 5), (a.x, a.y, a.w, a.h, a.ans, a.actionType, a.actionTextProperty, a.score));

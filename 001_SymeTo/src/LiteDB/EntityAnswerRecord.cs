@@ -60,7 +60,7 @@ namespace SymeTo.LiteDB
         public static ILiteCollection<EntityAnswerRecord> getCollection(LiteDatabase db)
         {
             // create collection
-            var collection = db.GetCollection<EntityAnswerRecord>("entityPenSession", BsonAutoId.ObjectId);
+            var collection = db.GetCollection<EntityAnswerRecord>("entityAnswerRecord", BsonAutoId.ObjectId);
             return collection;
         }
         /// <summary>
