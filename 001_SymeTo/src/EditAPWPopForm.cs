@@ -123,7 +123,7 @@ namespace SymeTo
 			// Modal: blocks until the form closes, so the callback has already run on return.
 			var form = new EditAPWPopForm(reportText, reportTitle, mCallback);
 			form.ShowDialog(owner);
-
+			form.Dispose();
 
 		}
 

@@ -169,7 +169,7 @@ namespace SymeTo
 					Point lP2 = shape.points[1];
 					mRet = new RectangleF(lP1.x / r, lP1.y / r, (lP2.x - lP1.x) / r, (lP2.y - lP1.y) / r);
 					mRet = new RectangleF(mRet.X / em * graphW, mRet.Y / dem * graphH, mRet.Width / em * graphW, mRet.Height / dem * graphH);
-					Pen mPen = new Pen(new SolidBrush(Color.Black));
+					using (SolidBrush mBrush = new SolidBrush(Color.Black)) using (Pen mPen = new Pen(mBrush)) { }
 				}
 
 				List<Stroke> lStrokes = new List<Stroke>();
@@ -310,6 +310,8 @@ namespace SymeTo
 							result = result.Substring(0, (int)mFPage.mAPWPageInfo.actions[i].actionTextLen);
 						}
 					}
+					// A recognised box passes when its text matches the box's answer.
+					recogObj.bPass = result.Equals(action.actionTextContent);
 				}
 
 				// For a teacher pen, a recognised ScoreGroup box replaces its group's score when
@@ -353,6 +355,10 @@ namespace SymeTo
 				}
 			}
 
+			editor.Part = null;
+			if (part != null) part.Dispose();
+			editor.Dispose();
+			renderer.Dispose();
 			if (package != null) {
 				package.Dispose();
 				package = null;

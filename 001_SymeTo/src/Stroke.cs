@@ -145,6 +145,7 @@ namespace SymeTo
                 // drawn as straight segments.
                 if (dots.Count < 5 && dots[dots.Count - 1].mAFEDot.type == PenActionPenUp)
                 {
+                    start1 = dots[0].mAFEDot;
                     for (var i = 0; i < toIdx; i++)
                     {
                         BribeDor.Public.EvtStruct.AFEDot_ dot = dots[i].mAFEDot;
@@ -222,6 +223,7 @@ namespace SymeTo
                             }
                         }
                     }
+                    start1 = dot;
                 }
             } else
             {

@@ -40,7 +40,10 @@ namespace MyScript.IInk
         public void SetBoolean(string key, bool value) => values[key] = value;
     }
 
-    public sealed class Renderer { }
+    public sealed class Renderer : IDisposable
+    {
+        public void Dispose() { }
+    }
 
     public sealed class ContentPackage : IDisposable
     {
@@ -56,8 +59,10 @@ namespace MyScript.IInk
         public void Dispose() { }
     }
 
-    public sealed class Editor
+    public sealed class Editor : IDisposable
     {
+        public void Dispose() { }
+
         public Configuration Configuration { get; } = new Configuration();
 
         public ContentPart Part { get; set; }

@@ -1,8 +1,8 @@
 /*
  * Stand-in for Windows' mpr.dll (network shares), built into libmpr.so beside the program and the
  * tests, where Mono finds it for mpr.dll. WNetAddConnection2 reads the NETRESOURCE it is given: a
- * UNC remote name (\\host\share) is connected and recorded (0), any other name gives 67
- * (ERROR_BAD_NET_NAME). WNetCancelConnection2 forgets a recorded name (0), else 2250
+ * UNC remote name (\\host\share) is connected and recorded (0), one already recorded gives 1219
+ * (ERROR_SESSION_CREDENTIAL_CONFLICT), any other name gives 67 (ERROR_BAD_NET_NAME). WNetCancelConnection2 forgets a recorded name (0), else 2250
  * (ERROR_NOT_CONNECTED).
  */
 #include <stdlib.h>
@@ -11,6 +11,7 @@
 
 #define ERROR_BAD_NET_NAME 67
 #define ERROR_NOT_CONNECTED 2250
+#define ERROR_SESSION_CREDENTIAL_CONFLICT 1219
 #define MAX_CONNECTIONS 64
 
 struct net_resource {
@@ -31,6 +32,8 @@ int WNetAddConnection2(const struct net_resource *resource, const char *password
 {
     (void)password; (void)username; (void)flags;
     if (!resource || !is_unc(resource->remote_name)) return ERROR_BAD_NET_NAME;
+    for (int i = 0; i < MAX_CONNECTIONS; i++)
+        if (connections[i] && strcasecmp(connections[i], resource->remote_name) == 0) return ERROR_SESSION_CREDENTIAL_CONFLICT;
     for (int i = 0; i < MAX_CONNECTIONS; i++) {
         if (!connections[i]) {
             connections[i] = strdup(resource->remote_name);

@@ -25,6 +25,15 @@ namespace Tests.SymeTo
 
             var error = Assert.Throws<Win32Exception>(() => new NetworkConnection1(@"fileserver\exams", credentials));
             Assert.Equal(67, error.NativeErrorCode);
+
+            // a failed connection leaves the one already open to the share alone, finalized or not
+            using (new NetworkConnection1(@"\\fileserver\exams", credentials))
+            {
+                Assert.Equal(1219, Assert.Throws<Win32Exception>(() => new NetworkConnection1(@"\\fileserver\exams", credentials)).NativeErrorCode);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                Assert.Equal(0, WNetCancelConnection2(@"\\fileserver\exams", 0, true));
+            }
         }
 
         [Fact]

@@ -99,6 +99,15 @@ namespace Tests.SymeTo
             var image = Ui.Run(() => new Bitmap(((PictureBox)form.Controls["pictureBoxPage"]).Image));
             Assert.True(image.GetPixel(180, 430).R < 100);
             Assert.Single(presenter.pageStrokes[9]);
+
+            // a short stroke drawn dot by dot gets its three sides and no line back to its start
+            Ui.Run(() =>
+            {
+                foreach (var (x, y, type) in new (ushort, ushort, byte)[] { (3600, 1600, 0), (4400, 1600, 1), (4400, 2400, 1), (3600, 2400, 2) })
+                    presenter.onDot(new global::BribeDor.Public.EvtStruct.AFEDot_ { X = x, Y = y, page = 9, type = type });
+            });
+            image = Ui.Run(() => new Bitmap(((PictureBox)form.Controls["pictureBoxPage"]).Image));
+            Assert.Equal((true, false), (image.GetPixel(550, 250).R < 100, image.GetPixel(500, 250).R < 100));
             Ui.Run(() => form.Dispose());
         }
     }

@@ -43,21 +43,22 @@ namespace Tests.SymeTo
                 // A student's score box is read but overrides nothing; the number box's seven strokes
                 // read "1111111", cut to the answer's length (6: its stored bytes).
                 Write(student, (Box[0], 1), (Box[1], 1), (Box[3], 7), (Box[4], 1));
-                Write(teacher, (Box[0], 2), (Box[1], 1));
+                Write(teacher, (Box[0], 2), (Box[1], 1), (Box[3], 2));
 
                 var s = student.recogResults;
                 Assert.Equal(new[] { false, true, true, false, true, false }, s.Select(r => r.bPass));
                 Assert.Equal(new[] { 0, 5, 2, 0, 3, 0 }, s.Select(r => (int)r.score));
                 Assert.Equal(new[] { 0, 5, 2, 4, 3, 0 }, s.Select(r => (int)r.scoreWeight));
-                Assert.Equal(new[] { "1", "111111" }, new[] { s[0].recogResult, s[3].recogResult });
+                Assert.Equal(new[] { "1", null, "111111" }, new[] { s[0].recogResult, s[1].recogResult, s[3].recogResult });
                 Assert.Equal(10u, student.totalScore);
 
-                // The teacher's "11" in the score box is group 1's score; the blank box still passes.
+                // The teacher's "11" in the score box is group 1's score; the blank box still passes, and
+                // "11" in the number box is its answer.
                 var t = teacher.recogResults;
-                Assert.Equal(new[] { false, true, true, false, false, false }, t.Select(r => r.bPass));
-                Assert.Equal(("11", 11), (t[0].recogResult, (int)t[1].score));
-                Assert.Equal(13u, teacher.totalScore);
-                Assert.Contains(teacherMac + " page 1: score 13", Ui.Log(form));
+                Assert.Equal(new[] { false, true, true, true, false, false }, t.Select(r => r.bPass));
+                Assert.Equal(("11", 11, 4), (t[0].recogResult, (int)t[1].score, (int)t[3].score));
+                Assert.Equal(17u, teacher.totalScore);
+                Assert.Contains(teacherMac + " page 1: score 17", Ui.Log(form));
                 Ui.Run(() => form.Dispose());
             }
             finally { GlobalVar._engine = null; }
@@ -66,7 +67,7 @@ namespace Tests.SymeTo
             {
                 var stored = EntityPenSession.getCollection(db).FindAll().OrderBy(x => x.Mac).ToList();
                 Assert.Equal(new[] { teacherMac, studentMac }, stored.Select(x => x.Mac));
-                Assert.Equal(new[] { "11", "", "", "", "", "|" }, stored[0].Answers.Select(a => a.AsString));
+                Assert.Equal(new[] { "11", "", "", "11", "", "|" }, stored[0].Answers.Select(a => a.AsString));
                 Assert.Equal(11, stored[1].Boundary.Count);
                 Assert.Equal(new[] { 90, 90, 90 }, stored[1].Boundary[0].Boundary.Select(p => p.pr));
             }

@@ -29,6 +29,12 @@ namespace Tests.SymeTo
             Assert.Equal(new[] { 5, 0, 2, 4, 3, 0 }, actions.Select(a => (int)a.actionScore));
             // a score box is read as a number box
             Assert.Equal(new[] { 1, 4, 3, 1, 4, 0 }, actions.Select(a => (int)a.actionTextProperty));
+
+            // an oval's corners are skipped whole, and it gets no drawn box
+            SheetWriter.Write("oval.apw", new[] { new SheetBox { X0 = 60, Y0 = 200, X1 = 300, Y1 = 260, Shape = 3, Type = 0x01 }, Box[3] });
+            var oval = APWFile.Create("oval.apw");
+            Assert.Equal(new[] { (3, 0), (1, 360) }, oval.APWPageList[0].mAPWPageInfo.shapes.Select(s => ((int)s.shapeType, s.points == null ? 0 : (int)s.points[1].y)));
+            Assert.Single(oval.listDrawRects);
         }
 
         [Fact]
@@ -40,6 +46,8 @@ namespace Tests.SymeTo
             Assert.Equal(APWFile.APWActionType.APWActionTypeText, file.listDrawRects[1].ActionType);
             Assert.Equal(new RectangleF(60f / 620, 100f / 877, 240f / 620, 60f / 877), file.listDrawRects[1].rectF);
             Assert.Equal("sheet_rules_edited.apw", file.PathAnswerFile());
+            file.fullPath = "apws/sheet.apw";
+            Assert.Equal("apws/sheet_edited.apw", file.PathAnswerFile());
             file.fullPath = "apws/sheet_edited.apw";
             Assert.Equal("apws/sheet_edited.apw", file.PathAnswerFile());
         }

@@ -12,7 +12,7 @@ namespace Tests.SymeTo
     public class SheetBox
     {
         public int X0, Y0, X1, Y1;
-        public ushort Type, Group, Score, Property;
+        public ushort Shape = 1, Type, Group, Score, Property;
         public string Text = "";
     }
 
@@ -73,7 +73,7 @@ namespace Tests.SymeTo
                 at += actionBytes[i].Length;
             }
             foreach (var b in boxes)
-                file.AddRange(Cat(U16(1), U16(2), U16(b.X0), U16(b.Y0), U16(b.X1), U16(b.Y1)));
+                file.AddRange(Cat(U16(b.Shape), U16(2), U16(b.X0), U16(b.Y0), U16(b.X1), U16(b.Y1)));
             actionBytes.ForEach(file.AddRange);
             file.AddRange(Cat(U16(0x0f), U16(1), U16(0), U16(0), U16(0),
                 U16(ImageWidth), U16(ImageHeight), U16(Dpi), U32(imageData), U32(image.Length), U16(1),

@@ -53,6 +53,7 @@ namespace SymeTo.APW
                 {
                     APWAction mAPWAction = file.APWPageList[targetPageIndex].mAPWPageInfo.actions[i];
                     APWShape mAPWShape1 = file.APWPageList[targetPageIndex].mAPWPageInfo.shapes[i];
+                    if (mAPWShape1.points == null) continue;   // a shape that is not a two-corner box
                     Point point1 = mAPWShape1.points[0];
                     Point point2 = mAPWShape1.points[1];
 
@@ -121,7 +122,7 @@ namespace SymeTo.APW
         {
             if (!fullPath.Contains("_edited"))
             {
-                return Path.GetFileNameWithoutExtension(fullPath) + "_edited" + Path.GetExtension(fullPath);
+                return Path.Combine(Path.GetDirectoryName(fullPath), Path.GetFileNameWithoutExtension(fullPath) + "_edited" + Path.GetExtension(fullPath));
             }
             else
             {

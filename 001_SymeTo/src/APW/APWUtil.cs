@@ -65,7 +65,7 @@ namespace SymeTo.APW
         {
             List<FPage> APWPageList = new List<FPage>();
 
-            FileStream fs = File.Open(path, FileMode.Open);
+            using FileStream fs = File.OpenRead(path);
             BinaryReader br = new BinaryReader(fs);
             Stream stream = br.BaseStream;
             long total = br.BaseStream.Length;
@@ -154,6 +154,8 @@ namespace SymeTo.APW
                             frameImgPos += 2;
                             ushort size = APWUtil.ToUInt16(bufferRaw, (int)frameImgPos);
                             frameImgPos += 2;
+                            // size points of 4 bytes follow, whatever the shape
+                            uint nextShapePos = frameImgPos + (uint)size * 4;
 
                             // 2 p矩形
                             if (shape == 1)    //  action by shape
@@ -196,6 +198,7 @@ namespace SymeTo.APW
 
                             mShape.shapeType = shape;
                             mShapes.Add(mShape);
+                            frameImgPos = nextShapePos;
                         }
                     }
 

@@ -39,6 +39,7 @@ namespace SymeTo.Examwork
             // Any nonzero code is an error; Win32Exception turns it into the system message.
             if (result != 0)
             {
+                GC.SuppressFinalize(this);
                 throw new Win32Exception(result);
             }
         }
