@@ -29,6 +29,9 @@ namespace Tests.BribeDor
                 pen.Send(AFE_GetDotsCount, DotsCount(30, 0));
                 PenHarness.Until(() => Sdk.Ctrl.AFAP_GetOfflineAvailableCnt(mac) == 30);
 
+                // the calls without a MAC go to every connected pen
+                Assert.True(Sdk.Ctrl.AF_getBatteryInfo());
+                Assert.Equal(new byte[] { 4 }, pen.Next(4));
                 Sdk.Ctrl.AFAP_GetBattery(mac);
                 Assert.Equal(new byte[] { 4 }, pen.Next(4));
                 foreach (ushort word in new ushort[] { 0x1050, 0x1164, 0x0032, 0x7fff })
@@ -89,6 +92,9 @@ namespace Tests.BribeDor
                 pen.WaitSettled();
                 pen.Send(AFE_GetDotsCount, DotsCount(50, 0));
                 PenHarness.Until(() => Sdk.Ctrl.AFAP_GetOfflineAvailableCnt(mac) == 50);
+                // The first count after connecting fetches every stored dot by itself.
+                Assert.Equal(new byte[] { 8 }.Concat(Le(0)).Concat(Le(50)), pen.Next(8));
+                pen.Send(AFE_GetDots, Le(50).Concat(Le(50)).Concat(Le(50)).Concat(Le(0)).ToArray());
                 // An offline dot stores its offset: dots from 80 on are new at the next count.
                 pen.Send(AFE_Dot, TestPen.Dot(1, 2, 3, 2, 0, reserved1: 80));
                 Sdk.Wait(mac, AFE_Dot);
@@ -104,8 +110,8 @@ namespace Tests.BribeDor
                 Assert.Equal(new byte[] { 8 }.Concat(Le(80)).Concat(Le(20)), pen.Next(8));
                 pen.Send(AFE_GetDots, Le(20).Concat(Le(20)).Concat(Le(20)).Concat(Le(0)).ToArray());
 
-                var progress = Sdk.Wait(mac, AFE_GetDots, 3).Cast<AFEGetDots_>().Select(d => (d.readedcnt, d.totalCnt));
-                Assert.Equal(new[] { (20, 70), (50, 70), (70, 70) }, progress);
+                var progress = Sdk.Wait(mac, AFE_GetDots, 4).Cast<AFEGetDots_>().Select(d => (d.readedcnt, d.totalCnt));
+                Assert.Equal(new[] { (50, 50), (20, 70), (50, 70), (70, 70) }, progress);
             }
         }
 

@@ -52,12 +52,16 @@ namespace Tests.BribeDor
             const string mac = "0C:00:00:00:00:02";
             var sdk = PenHarness.Instance;
             sdk.Ctrl.AFAP_ConnectionStateChanged(mac, 1, "new");
+            System.Threading.Thread.Sleep(2500); // settled: its timer is gone
             sdk.Ctrl.AFAP_ConnectionStateChanged(mac, 2, "old");
             Assert.Contains(mac, sdk.Ctrl.AFAP_GetAllConnectedDevice());
             Assert.Empty(sdk.Wait(mac, AFPortMsgType.PEN_DISCONNECTED, 1, 200));
             sdk.Ctrl.AFAP_ConnectionStateChanged(mac, 2, "new");
             Assert.Single(sdk.Wait(mac, AFPortMsgType.PEN_DISCONNECTED));
             Assert.DoesNotContain(mac, sdk.Ctrl.AFAP_GetAllConnectedDevice());
+            // data that comes after the disconnect is still passed on
+            sdk.Ctrl.AFAP_ReceivedData("0c0000000002", 22, new byte[] { (byte)AFE_EVENT_TYPE.AFE_Dot }.Concat(TestPen.Dot(5, 6, 1, 1)).ToArray());
+            Assert.Single(sdk.Wait(mac, AFE_EVENT_TYPE.AFE_Dot));
         }
 
         [Fact]

@@ -59,7 +59,7 @@ namespace BribeDor
                 if (weakPenCtrl.TryGetTarget(out ctrl))
                 {
                     offlineSyncState = 0;
-                    whenConnectJobDone = true;
+                    whenConnectJobDone = false;
                     Start();
                 }
             }
@@ -125,7 +125,8 @@ namespace BribeDor
         public void Start()
         {
             // One-shot settle timer. fireMyCode runs only after incoming data has been quiet for 2
-            // seconds.
+            // seconds. A timer left from an earlier connect is dropped first.
+            timer?.Dispose();
             timer = new System.Threading.Timer(_
                 => fireMyCode());
             restartTimer();
@@ -143,11 +144,12 @@ namespace BribeDor
                 ctrl.AFAP_GetDotsCount(Util.LongMac2String(longmac));
 			}
             // The dot count is requested only once per Start; the timer is then dropped.
-            timer.Dispose(); timer = null;
+            lock (this) { timer?.Dispose(); timer = null; }
 		}
 		private void restartTimer()
 		{
-			timer.Change(TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(2));
+			// Raw data may still come after the timer was dropped.
+			lock (this) timer?.Change(TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(2));
 		}
 
         public void onReceivedRaw(byte[] data)
@@ -203,11 +205,10 @@ namespace BribeDor
                         for (var i = 1; i < device.sections.Count; ++i)
                         {
                             EntitySection section = device.sections[i];
-                            // Sections are merged when either end falls inside the running range.
+                            // Sections are merged when they overlap or touch the running range.
                             // For example, [0,50) and [50,80) become [0,80), while [100,120)
                             // starts a new range.
-                            if ((section.startoffset >= s && section.startoffset <= e)
-                                || (section.endoffset <= e && section.endoffset >= s))
+                            if (section.startoffset <= e && section.endoffset >= s)
                             {
                                 s = Math.Min(section.startoffset, s);
                                 e = Math.Max(section.endoffset, e);

@@ -879,10 +879,10 @@ namespace BribeDor
         private bool BLEWriteCmd(AFA_ACTION_TYPE cmd)
         {
             // The loop only sends the command once: it returns after the first key, and the
-            // command itself goes to device id 0. With no BLE devices the method returns false.
-            foreach(var key in connectedBLEDevices.Keys)
+            // command itself goes to device id 0. With no pen known the method returns false.
+            foreach(var key in connectedAPDevices.Keys)
             {
-                BLEDevice bledevice = connectedBLEDevices[key];
+                BLEDevice bledevice = connectedAPDevices[key];
 
                 IntPtr intptrmac = Marshal.AllocCoTaskMem(defaultmac.Length);
                 Marshal.Copy(defaultmac, 0, intptrmac, defaultmac.Length);
@@ -1101,6 +1101,7 @@ namespace BribeDor
 
                 if ( WSServer.Instance.mWebSocketServer != null )
                     WSServer.Instance.mWebSocketServer.Stop();
+                gLiteDatabase?.Dispose();
             }
 
             // Always returns -1, whether or not anything was freed.
@@ -1122,7 +1123,7 @@ namespace BribeDor
             int ret = AF_DoAction(0, (int)AFA_ACTION_TYPE.AFA_GetDots, param2, bytes.Length);
             Marshal.FreeCoTaskMem(param2);
             Marshal.FreeCoTaskMem(intptrmac);
-            return true;
+            return ret == 0;
         }
 
         public int AFAP_Init(int port = 8080)
@@ -1181,8 +1182,8 @@ namespace BribeDor
         {
             UInt64 id = _Util.StringMac2Long(mac);
             bool ret = BLEWriteCmd(id, AFA_ACTION_TYPE.AFA_GetVersion);
-            // Both outcomes yield 0: success returns 0 and failure converts false to 0.
-            return ret?0:Convert.ToInt32(ret);
+            // Success returns 0 and failure -1.
+            return ret?0:-1;
         }
 
         public int AFAP_Reset()
@@ -1253,21 +1254,21 @@ namespace BribeDor
         {
             UInt64 id = _Util.StringMac2Long(mac);
             bool ret = BLEWriteCmd(id, AFA_ACTION_TYPE.AFA_ClearStorage);
-            return ret ? 0 : Convert.ToInt32(ret);
+            return ret ? 0 : -1;
         }
 
         public int AFAP_GetBattery(string mac)
         {
             UInt64 id = _Util.StringMac2Long(mac);
             bool ret = BLEWriteCmd(id, AFA_ACTION_TYPE.AFA_GetBattery);
-            return ret ? 0 : Convert.ToInt32(ret);
+            return ret ? 0 : -1;
         }
 
         public int AFAP_GetDotsCount(string mac)
         {
             UInt64 id = _Util.StringMac2Long(mac);
             bool ret= BLEWriteCmd(id,AFA_ACTION_TYPE.AFA_GetDotsCount);
-            return ret ? 0 : Convert.ToInt32(ret);
+            return ret ? 0 : -1;
         }
 
         public int AFAP_RequestDotsRange(string mac, uint offset, uint count)
@@ -1474,6 +1475,8 @@ namespace BribeDor
             {
 
                 AFOTAUpdaterStatus s = AFOTAUpdaterStatus.WriteOTAReady;
+                // The host may set its listener after the pen first connected.
+                iBribeDorUpdaterReport = PenCtrl.Instance.iBribeDorUpdaterReport;
                 // AfterSetURL is reported as WriteOTAReady with zero progress; every other status
                 // is cast straight across, so the two enums must keep matching values.
                 if (status == BLEDataSessionStatus.AfterSetURL) { 
