@@ -2,8 +2,8 @@
  * Stand-in for Windows' mpr.dll (network shares), built into libmpr.so beside the program and the
  * tests, where Mono finds it for mpr.dll. WNetAddConnection2 reads the NETRESOURCE it is given: a
  * UNC remote name (\\host\share) is connected and recorded (0), one already recorded gives 1219
- * (ERROR_SESSION_CREDENTIAL_CONFLICT), any other name gives 67 (ERROR_BAD_NET_NAME). WNetCancelConnection2 forgets a recorded name (0), else 2250
- * (ERROR_NOT_CONNECTED).
+ * (ERROR_SESSION_CREDENTIAL_CONFLICT), any other name gives 67 (ERROR_BAD_NET_NAME).
+ * WNetCancelConnection2 forgets a recorded name (0), else 2250 (ERROR_NOT_CONNECTED).
  */
 #include <stdlib.h>
 #include <string.h>
