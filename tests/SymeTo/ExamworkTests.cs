@@ -20,16 +20,16 @@ namespace Tests.SymeTo
         public void NetworkShareOpensAndIsCancelledOnDispose()
         {
             var credentials = new NetworkCredential("teacher", "secret", "school");
-            using (new NetworkConnection1(@"\\fileserver\exams", credentials)) { }
+            using (new NetworkConnection(@"\\fileserver\exams", credentials)) { }
             Assert.Equal(2250, WNetCancelConnection2(@"\\fileserver\exams", 0, true)); // already cancelled
 
-            var error = Assert.Throws<Win32Exception>(() => new NetworkConnection1(@"fileserver\exams", credentials));
+            var error = Assert.Throws<Win32Exception>(() => new NetworkConnection(@"fileserver\exams", credentials));
             Assert.Equal(67, error.NativeErrorCode);
 
             // a failed connection leaves the one already open to the share alone, finalized or not
-            using (new NetworkConnection1(@"\\fileserver\exams", credentials))
+            using (new NetworkConnection(@"\\fileserver\exams", credentials))
             {
-                Assert.Equal(1219, Assert.Throws<Win32Exception>(() => new NetworkConnection1(@"\\fileserver\exams", credentials)).NativeErrorCode);
+                Assert.Equal(1219, Assert.Throws<Win32Exception>(() => new NetworkConnection(@"\\fileserver\exams", credentials)).NativeErrorCode);
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
                 Assert.Equal(0, WNetCancelConnection2(@"\\fileserver\exams", 0, true));

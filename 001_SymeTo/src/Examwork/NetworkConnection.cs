@@ -9,7 +9,7 @@ namespace SymeTo.Examwork
     /// Opens a connection to a network share for the object's lifetime and cancels it on dispose or
     /// finalization.
     /// </summary>
-    public class NetworkConnection1 : IDisposable
+    public class NetworkConnection : IDisposable
     {
         // 调用 WNetAddConnection2 方法
         [DllImport("mpr.dll", EntryPoint = "WNetAddConnection2")]
@@ -22,7 +22,7 @@ namespace SymeTo.Examwork
 
         // 链接的资源
         private string _networkName;
-        public NetworkConnection1(string networkName, NetworkCredential credentials)
+        public NetworkConnection(string networkName, NetworkCredential credentials)
         {
             _networkName = networkName;
             NetResource netResource = new NetResource
@@ -46,7 +46,7 @@ namespace SymeTo.Examwork
 
 
         //资源回收
-        ~NetworkConnection1()
+        ~NetworkConnection()
         {
             Dispose(false);
         }
