@@ -17,7 +17,7 @@ namespace SymeTo
 		/// </summary>
 		public async static Task<Stream> RequestMacInfoAsync(UInt64 mac, string examid)
 		{
-			var macStr = default(string);
+			string macStr = null;
 			try
 			{
 				macStr = mac.ToString("x12");

@@ -93,8 +93,8 @@ namespace SymeTo
 
 			APWImage img = mFPage.mAPWPageInfo.images[0];
 			// Image size in paper units: 2400 px at 300 DPI is 8 inches, so em = 8 * PAPER_DPI.
-			int em = (int)((float)img.imgWPx / (float)img.imgDPI * APWPageInfo.PAPER_DPI);
-			int dem = (int)((float)img.imgHPx / (float)img.imgDPI * APWPageInfo.PAPER_DPI);
+			int em = (int)((float)img.imgWPx / img.imgDPI * APWPageInfo.PAPER_DPI);
+			int dem = (int)((float)img.imgHPx / img.imgDPI * APWPageInfo.PAPER_DPI);
 
 			// Image pixels per view unit; shape corners are divided by it to get view units.
 			float r = (float)img.imgWPx / em;
@@ -164,7 +164,7 @@ namespace SymeTo
 				// Only shapeType 1 (two corners) gives a box. Other shapes leave mRet empty and
 				// match no strokes. Example: x 1200, r 2 gives 600 view units; with em 1200 and
 				// graphW 800 that is 400.
-				if (shape.shapeType == 1) {
+				if (shape.shapeType == (ushort)APWPageInfo.APWShapeType.APWShapeTypeRect) {
 					Point lP1 = shape.points[0];
 					Point lP2 = shape.points[1];
 					mRet = new RectangleF(lP1.x / r, lP1.y / r, (lP2.x - lP1.x) / r, (lP2.y - lP1.y) / r);
@@ -184,7 +184,7 @@ namespace SymeTo
 
 						// Stroke bounds are scaled from pen paper size into the same graphW by
 						// graphH space as the box.
-						RectangleF mSRet = new RectangleF((float)s.xStart, (float)s.yStart, (float)s.xEnd - (float)s.xStart, (float)s.yEnd - (float)s.yStart);
+						RectangleF mSRet = new RectangleF(s.xStart, s.yStart, s.xEnd - s.xStart, s.yEnd - s.yStart);
 
 						mSRet = new RectangleF(mSRet.X / targetPenPrensenter.defaultAFPaperSize.width * graphW, mSRet.Y / targetPenPrensenter.defaultAFPaperSize.height * graphH,
 							mSRet.Width / targetPenPrensenter.defaultAFPaperSize.width * graphW, mSRet.Height / targetPenPrensenter.defaultAFPaperSize.height * graphH);
@@ -199,7 +199,6 @@ namespace SymeTo
 				APWRecogResult recogObj = new APWRecogResult();
 				recogObj.actionType = (APWFile.APWActionType)action.actionType;
 				recogObj.bPass = false;
-				_ = recogObj.actionType;
 
 				// Blank boxes pass only if nothing was written. Path boxes, or content "=$?$",
 				// pass if anything was written. Neither is recognised.
@@ -247,22 +246,16 @@ namespace SymeTo
 					// scaled from paper size to the editor view.
 					for (int j = 0; j < lStrokes.Count; j++) {
 						Stroke stroke = lStrokes[j];
-						var mDotCount = stroke.dots.Count;
 						PointerEvent[] mevt = new PointerEvent[stroke.dots.Count];
 						for (int k = 0; k < stroke.dots.Count; k++) {
 							DemoDot mDot = stroke.dots[k];
-							float lf = 1;
-							long mTs = -1;
-							int mPointId = -1;
-							PointF mP = new PointF((float)mDot.mAFEDot.X, (float)mDot.mAFEDot.Y);
-							mP = Stroke.BLEPoint2Point(targetPenPrensenter.defaultAFPaperSize.width, targetPenPrensenter.defaultAFPaperSize.height, (int)mP.X, (int)mP.Y,
+							PointF mP = Stroke.BLEPoint2Point(targetPenPrensenter.defaultAFPaperSize.width, targetPenPrensenter.defaultAFPaperSize.height, mDot.mAFEDot.X, mDot.mAFEDot.Y,
 								editor.ViewWidth, editor.ViewHeight);
-							PointerType mType = MyScript.IInk.PointerType.PEN;
 							PointerEvent evt = new PointerEvent();
-							evt.PointerType = mType;
-							evt.PointerId = mPointId;
-							evt.F = lf;
-							evt.T = mTs;
+							evt.PointerType = PointerType.PEN;
+							evt.PointerId = -1;
+							evt.F = 1;
+							evt.T = -1;
 							evt.X = mP.X;
 							evt.Y = mP.Y;
 
@@ -287,8 +280,7 @@ namespace SymeTo
 					editor.WaitForIdle();
 					result = editor.Export_(null, MimeType.TEXT);
 
-					if (action.actionTextProperty == APWPageInfo.APWActionTextProperty.APWActionTextPropertyNumber ||
-						action.actionTextProperty == APWPageInfo.APWActionTextProperty.APWActionTextPropertyNumber) {
+					if (action.actionTextProperty == APWPageInfo.APWActionTextProperty.APWActionTextPropertyNumber) {
 						// Letters that look like digits become digits, e.g. "lo2" becomes "102". A
 						// positive actionTextLen then truncates, e.g. "12345" with length 3 gives
 						// "123".

@@ -19,12 +19,12 @@ namespace SymeTo
 		public int id;
 		public List<DemoDot> dots;
         public int linetype = 1;
-        private bool beizerMode = true;         // beizer mode enabled, else line mode
+        private bool bezierMode = true;         // bezier mode enabled, else line mode
 
 		/// <summary>
 		/// Index of the last filled slot in pts; 0 means only pts[0] holds a point so far.
 		/// </summary>
-		private int ctr;                        // ctr used in beizer mode
+		private int ctr;                        // ctr used in bezier mode
 		/// <summary>
 		/// Sliding window of five screen points; pts[0] is the curve start carried over from the
 		/// previous segment.
@@ -94,11 +94,10 @@ namespace SymeTo
         /// </summary>
         public static PointF BLEPoint2Point(int _pw, int _ph, int pX, int pY, int refW, int refH)
         {
-            float pw;
-            float ph;
-            pw = _pw; ph = _ph;
-            return new PointF(pX >= pw ? pw : pX * ((float)refW / (float)pw),
-                pY >= ph ? (float)ph : (float)pY * ((float)refH / (float)ph));
+            float pw = _pw;
+            float ph = _ph;
+            return new PointF(pX >= pw ? pw : pX * (refW / pw),
+                pY >= ph ? ph : pY * (refH / ph));
         }
 
         /// <summary>
@@ -136,10 +135,8 @@ namespace SymeTo
             }
 
             var start1 = dots[from].mAFEDot;
-            int pw2, ph2;
-            pw2 = pw; ph2 = ph;
 
-            if (beizerMode)
+            if (bezierMode)
             {
                 // A finished stroke with fewer than five dots cannot fill the window, so it is
                 // drawn as straight segments.
@@ -149,8 +146,8 @@ namespace SymeTo
                     for (var i = 0; i < toIdx; i++)
                     {
                         BribeDor.Public.EvtStruct.AFEDot_ dot = dots[i].mAFEDot;
-                        var start2 = BLEPoint2Point(pw2, ph2, start1.X, start1.Y, frameW, frameH); ;
-                        var end = BLEPoint2Point(pw2, ph2, dot.X, dot.Y, frameW, frameH);
+                        var start2 = BLEPoint2Point(pw, ph, start1.X, start1.Y, frameW, frameH);
+                        var end = BLEPoint2Point(pw, ph, dot.X, dot.Y, frameW, frameH);
                         graphics.DrawLine(blackPen, start2, end);
                         start1 = dot;
                     }
@@ -159,8 +156,7 @@ namespace SymeTo
                 {
                     BribeDor.Public.EvtStruct.AFEDot_ dot = dots[i].mAFEDot;
 
-                    BLEPoint2Point(pw2, ph2, start1.X, start1.Y, frameW, frameH);
-                    PointF end = BLEPoint2Point(pw2, ph2, dot.X, dot.Y, frameW, frameH);
+                    PointF end = BLEPoint2Point(pw, ph, dot.X, dot.Y, frameW, frameH);
                     
                     // The first point fills slot 0; each later point advances ctr.
                     if (pts[0].IsEmpty)
@@ -231,8 +227,8 @@ namespace SymeTo
                 {
                     BribeDor.Public.EvtStruct.AFEDot_ dot = dots[i].mAFEDot;
 
-                    PointF start = BLEPoint2Point(pw2, ph2, start1.X, start1.Y, frameW, frameH);
-                    PointF end = BLEPoint2Point(pw2, ph2, dot.X, dot.Y, frameW, frameH);
+                    PointF start = BLEPoint2Point(pw, ph, start1.X, start1.Y, frameW, frameH);
+                    PointF end = BLEPoint2Point(pw, ph, dot.X, dot.Y, frameW, frameH);
                     
                     graphics.DrawLine(blackPen, start, end);
                     start1 = dot;
@@ -264,10 +260,10 @@ namespace SymeTo
 		{
 			// dot position to screen position:
 			// x * (screenheight / PageSize.Height)
-			return new System.Drawing.Rectangle((int)((float)this.xStart / (float)pw * framew) - 10,
-				(int)((float)this.yStart / (float)ph * frameh) - 10,
-                (int)((float)((float)this.xEnd - (float)this.xStart) / (float)pw * framew)+20,
-                (int)((float)((float)this.yEnd - (float)this.yStart) / (float)ph * frameh)+20);
+			return new System.Drawing.Rectangle((int)((float)this.xStart / pw * framew) - 10,
+				(int)((float)this.yStart / ph * frameh) - 10,
+                (int)((float)(this.xEnd - this.xStart) / pw * framew)+20,
+                (int)((float)(this.yEnd - this.yStart) / ph * frameh)+20);
         }
 		#region Drawing Methods
         /// <summary>

@@ -38,8 +38,7 @@ namespace SymeTo.APW
         public static APWFile Create(string fullPath)
         {
             APWFile file = new APWFile();
-            List<FPage> APWPageList = APWUtil.LoadAPW(fullPath);
-            file.APWPageList = APWPageList;
+            file.APWPageList = APWUtil.LoadAPW(fullPath);
             file.fullPath = fullPath;
             if (file.APWPageList.Count > 0)
             {
@@ -52,18 +51,18 @@ namespace SymeTo.APW
                 for (int i = 0; i < file.APWPageList[targetPageIndex].mAPWPageInfo.actions.Count; i++)
                 {
                     APWAction mAPWAction = file.APWPageList[targetPageIndex].mAPWPageInfo.actions[i];
-                    APWShape mAPWShape1 = file.APWPageList[targetPageIndex].mAPWPageInfo.shapes[i];
-                    if (mAPWShape1.points == null) continue;   // a shape that is not a two-corner box
-                    Point point1 = mAPWShape1.points[0];
-                    Point point2 = mAPWShape1.points[1];
+                    APWShape mAPWShape = file.APWPageList[targetPageIndex].mAPWPageInfo.shapes[i];
+                    if (mAPWShape.points == null) continue;   // a shape that is not a two-corner box
+                    Point point1 = mAPWShape.points[0];
+                    Point point2 = mAPWShape.points[1];
 
                     APWDrawRect actionRect;
                     actionRect.ActionType = (APWActionType)mAPWAction.actionType;
                     actionRect.rectF = new RectangleF(
-                        (float)point1.x / mAPWImage.imgWPx,
-                        (float)point1.y / mAPWImage.imgHPx,
-                        (float)(point2.x - point1.x) / mAPWImage.imgWPx,
-                        (float)(point2.y - point1.y) / mAPWImage.imgHPx);
+                        point1.x / mAPWImage.imgWPx,
+                        point1.y / mAPWImage.imgHPx,
+                        (point2.x - point1.x) / mAPWImage.imgWPx,
+                        (point2.y - point1.y) / mAPWImage.imgHPx);
                     file.listDrawRects.Add(actionRect);
                 }
             }
@@ -74,15 +73,15 @@ namespace SymeTo.APW
         private RectangleF getShapeRect(APWShape mAPWShape)
         {
             APWImage mAPWImage = this.APWPageList[targetPageIndex].mAPWPageInfo.images[0];
-            int width = (int)((float)mAPWImage.imgWPx / (float)mAPWImage.imgDPI * APWPageInfo.PAPER_DPI);
+            int width = (int)((float)mAPWImage.imgWPx / mAPWImage.imgDPI * APWPageInfo.PAPER_DPI);
 
             // [ratio converting value from image scale to paper scale]
-            float ratio = (float)(mAPWImage.imgWPx / (float)width);
+            float ratio = mAPWImage.imgWPx / (float)width;
 
             if (mAPWShape.shapeType == (ushort) APWPageInfo.APWShapeType.APWShapeTypeRect && mAPWShape.points.Count == 2)
             {
-                Point point1 = (Point)mAPWShape.points[0];
-                Point point2 = (Point)mAPWShape.points[1];
+                Point point1 = mAPWShape.points[0];
+                Point point2 = mAPWShape.points[1];
 
                 return new RectangleF(point1.x / ratio, point1.y / ratio, (point2.x - point1.x) / ratio, (point2.y - point1.y) / ratio);
             }
@@ -107,7 +106,7 @@ namespace SymeTo.APW
             {
                 if (APWPageList[targetPageIndex].mAPWPageInfo.actions[i].actionType == (ushort)APWFile.APWActionType.APWActionTypeAnswerEnd)
                 {
-                    RectangleF swipeRectf = new RectangleF((float)stroke.xStart, (float)stroke.yStart, (float)(stroke.xEnd - stroke.xStart), (float)(stroke.yEnd - stroke.yStart));
+                    RectangleF swipeRectf = new RectangleF(stroke.xStart, stroke.yStart, stroke.xEnd - stroke.xStart, stroke.yEnd - stroke.yStart);
 
                     if (this.getShapeRect(APWPageList[targetPageIndex].mAPWPageInfo.shapes[i]).IntersectsWith(swipeRectf))
                     {
@@ -157,7 +156,7 @@ namespace SymeTo.APW
                 if (!uploadExtSetDic.ContainsKey(mAPWAction.actionGroupNum))
                 {
                     ExamUploadExt ext = new ExamUploadExt();
-                    ext.name = mAPWAction.actionGroupNum.ToString() ?? "";
+                    ext.name = mAPWAction.actionGroupNum.ToString();
                     ext.detail = new List<ExamUploadExtDetail>();
 
                     uploadExtSetDic.Add(mAPWAction.actionGroupNum, ext);
@@ -167,7 +166,7 @@ namespace SymeTo.APW
                 // if schedule to send result, push result to ExamUploadExt.
                 if (recogResult[i].IsQuestionType())
                 {
-                    bool bPass = (recogResult[i].ans != null && recogResult[i].ans.Equals(recogResult[i].recogResult)) ? true : false;
+                    bool bPass = recogResult[i].ans != null && recogResult[i].ans.Equals(recogResult[i].recogResult);
 
                     string recogResultNullIsUnknow = recogResult[i].recogResult ?? "";
                     int score = recogResult[i].score;

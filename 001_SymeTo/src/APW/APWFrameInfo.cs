@@ -4,6 +4,6 @@ namespace SymeTo.APW
     {
         public uint addrImageInfo;
         public ushort lenImage;
-        public uint addrActioInfo;
+        public uint addrActionInfo;
     }
 }

@@ -52,8 +52,8 @@ namespace SymeTo.APW
                 
                 if (mAPWShape.shapeType == (ushort)APWShapeType.APWShapeTypeRect)
                 {
-                    Point point1 = (Point)mAPWShape.points[0];
-                    Point point2 = (Point)mAPWShape.points[1];
+                    Point point1 = mAPWShape.points[0];
+                    Point point2 = mAPWShape.points[1];
 
                     Point originPoint = new Point(point1.x/ ratio, point1.y / ratio);
                     Point endPoint = new Point(point2.x / ratio, point2.y / ratio);

@@ -19,7 +19,7 @@ namespace SymeTo.APW
         {
             if (BitConverter.IsLittleEndian)
             {
-                return BitConverter.ToUInt16((BitConverter.IsLittleEndian) ? data.Skip(offset).Take(2).Reverse().ToArray() : data, 0);
+                return BitConverter.ToUInt16(data.Skip(offset).Take(2).Reverse().ToArray(), 0);
             }
             else
             {
@@ -31,7 +31,7 @@ namespace SymeTo.APW
         {
             if (BitConverter.IsLittleEndian)
             {
-                return BitConverter.ToUInt32((BitConverter.IsLittleEndian) ? data.Skip(offset).Take(4).Reverse().ToArray() : data, 0);
+                return BitConverter.ToUInt32(data.Skip(offset).Take(4).Reverse().ToArray(), 0);
             }
             else
             {
@@ -43,7 +43,7 @@ namespace SymeTo.APW
         {
             if (BitConverter.IsLittleEndian)
             {
-                return BitConverter.ToInt64((BitConverter.IsLittleEndian) ? data.Skip(offset).Take(8).Reverse().ToArray() : data, 0);
+                return BitConverter.ToInt64(data.Skip(offset).Take(8).Reverse().ToArray(), 0);
             }
             else
             {
@@ -68,7 +68,6 @@ namespace SymeTo.APW
             using FileStream fs = File.OpenRead(path);
             BinaryReader br = new BinaryReader(fs);
             Stream stream = br.BaseStream;
-            long total = br.BaseStream.Length;
 
             byte[] bufferRaw;
 
@@ -126,7 +125,7 @@ namespace SymeTo.APW
                         APWFrameInfo mFrameInfo = new APWFrameInfo();
                         mFrameInfo.addrImageInfo = APWUtil.ToUInt32(frameInfo, frameInfoLength * j);
                         mFrameInfo.lenImage = APWUtil.ToUInt16(frameInfo, frameInfoLength * j + 4);
-                        mFrameInfo.addrActioInfo = APWUtil.ToUInt32(frameInfo, frameInfoLength * j + 6);
+                        mFrameInfo.addrActionInfo = APWUtil.ToUInt32(frameInfo, frameInfoLength * j + 6);
 
                         infoFrames.Add(mFrameInfo);
                     }
@@ -142,12 +141,11 @@ namespace SymeTo.APW
                         APWFrameInfo mFrameInfo = mInfoPage.infoFrames[j];
                         // fetch addr frameImg
                         stream.Seek(mFrameInfo.addrImageInfo, SeekOrigin.Begin);
-                        byte[] frameImg = bufferRaw = br.ReadBytes(mFrameInfo.lenImage);
+                        bufferRaw = br.ReadBytes(mFrameInfo.lenImage);
 
                         // transfrom binary info to struct
-                        bufferRaw = frameImg;
                         uint frameImgPos = 0;
-                        while (frameImgPos < frameImg.Length)
+                        while (frameImgPos < bufferRaw.Length)
                         {
                             APWShape mShape = new APWShape();
                             ushort shape = APWUtil.ToUInt16(bufferRaw, (int)frameImgPos);
@@ -158,7 +156,7 @@ namespace SymeTo.APW
                             uint nextShapePos = frameImgPos + (uint)size * 4;
 
                             // 2 p矩形
-                            if (shape == 1)    //  action by shape
+                            if (shape == (ushort)APWPageInfo.APWShapeType.APWShapeTypeRect)    //  action by shape
                             {
                                 if (size == 2)   //  step: 2 point
                                 {
@@ -216,13 +214,12 @@ namespace SymeTo.APW
                     stream.Seek(mInfoPage.addrImgAction, SeekOrigin.Begin);
 
                     // parse version & imgCount
-                    bufferRaw = br.ReadBytes(4);
-                    byte[] imgActiont = bufferRaw;
+                    byte[] imgAction = br.ReadBytes(4);
 
-                    ushort version = APWUtil.ToUInt16(imgActiont, 0);
+                    ushort version = APWUtil.ToUInt16(imgAction, 0);
                     if (version == 0x0f)
                     {
-                        ushort imgCount = APWUtil.ToUInt16(imgActiont, 2);
+                        ushort imgCount = APWUtil.ToUInt16(imgAction, 2);
 
                         // parse Image action
                         //  set image list
@@ -230,35 +227,34 @@ namespace SymeTo.APW
                         int tif_size = 8;
 
                         int headerSize = 0x06;
-                        bufferRaw = br.ReadBytes(headerSize + imgActionLength * imgCount + imgCount * tif_size);
-                        imgActiont = bufferRaw;
+                        imgAction = br.ReadBytes(headerSize + imgActionLength * imgCount + imgCount * tif_size);
 
                         // parse header info
-                        ushort def1 = APWUtil.ToUInt16(imgActiont, 0);
-                        ushort def2 = APWUtil.ToUInt16(imgActiont, 2);
-                        ushort reserve1 = APWUtil.ToUInt16(imgActiont, 4);
+                        ushort def1 = APWUtil.ToUInt16(imgAction, 0);
+                        ushort def2 = APWUtil.ToUInt16(imgAction, 2);
+                        ushort reserve1 = APWUtil.ToUInt16(imgAction, 4);
 
                         // image info
-                        imgActiont = imgActiont.Skip(headerSize).ToArray();
+                        imgAction = imgAction.Skip(headerSize).ToArray();
                         for (int j = 0; j < imgCount; j++)
                         {
                             APWImage mAPWImage = new APWImage();
-                            mAPWImage.imgWPx = APWUtil.ToUInt16(imgActiont, j * imgActionLength);
-                            mAPWImage.imgHPx = APWUtil.ToUInt16(imgActiont, j * imgActionLength + 2);
-                            mAPWImage.imgDPI = APWUtil.ToUInt16(imgActiont, j * imgActionLength + 4);
-                            mAPWImage.addrImgData = APWUtil.ToUInt32(imgActiont, j * imgActionLength + 6);
-                            mAPWImage.lenImgSize = APWUtil.ToUInt32(imgActiont, j * imgActionLength + 10);
-                            mAPWImage.imgFormat = APWUtil.ToUInt16(imgActiont, j * imgActionLength + 14);
+                            mAPWImage.imgWPx = APWUtil.ToUInt16(imgAction, j * imgActionLength);
+                            mAPWImage.imgHPx = APWUtil.ToUInt16(imgAction, j * imgActionLength + 2);
+                            mAPWImage.imgDPI = APWUtil.ToUInt16(imgAction, j * imgActionLength + 4);
+                            mAPWImage.addrImgData = APWUtil.ToUInt32(imgAction, j * imgActionLength + 6);
+                            mAPWImage.lenImgSize = APWUtil.ToUInt32(imgAction, j * imgActionLength + 10);
+                            mAPWImage.imgFormat = APWUtil.ToUInt16(imgAction, j * imgActionLength + 14);
                             mImages.Add(mAPWImage);
                         }
 
                         // tif_ pix image
-                        imgActiont = imgActiont.Skip(imgCount * imgActionLength).ToArray();
+                        imgAction = imgAction.Skip(imgCount * imgActionLength).ToArray();
                         for (int j = 0; j < imgCount; j++)
                         {
                             APWImage mImg = mImages[j];
-                            mImg.tif_Xpix = APWUtil.ToUInt32(imgActiont, j * tif_size);
-                            mImg.tif_Ypix = APWUtil.ToUInt32(imgActiont, j * tif_size + 4);
+                            mImg.tif_Xpix = APWUtil.ToUInt32(imgAction, j * tif_size);
+                            mImg.tif_Ypix = APWUtil.ToUInt32(imgAction, j * tif_size + 4);
                         }
 
                         //  fetch image form addr read
@@ -268,7 +264,7 @@ namespace SymeTo.APW
 
                             stream.Seek(mAPWImage.addrImgData, SeekOrigin.Begin);
 
-                            mAPWImage.imgData = bufferRaw = ReadBlock(br, mAPWImage.lenImgSize);
+                            mAPWImage.imgData = ReadBlock(br, mAPWImage.lenImgSize);
                         }
 
 
@@ -286,17 +282,15 @@ namespace SymeTo.APW
                         mAPWAction.actionTextContent = "";
 
                         // fetch addr shape info
-                        stream.Seek(mFrameInfo.addrActioInfo, SeekOrigin.Begin);
+                        stream.Seek(mFrameInfo.addrActionInfo, SeekOrigin.Begin);
 
                         // fetch shape_info_type
-                        bufferRaw = br.ReadBytes(2);
-                        byte[] actionBy = bufferRaw;
-                        mAPWAction.actionType = (ushort)APWUtil.ToUInt16(actionBy, 0);
+                        byte[] actionBy = br.ReadBytes(2);
+                        mAPWAction.actionType = APWUtil.ToUInt16(actionBy, 0);
 
                         if (mAPWAction.actionType == (ushort)APWFile.APWActionType.APWActionTypeTextOld)
                         {
-                            bufferRaw = br.ReadBytes(14);
-                            byte[] actionTextAll = bufferRaw;
+                            byte[] actionTextAll = br.ReadBytes(14);
 
                             mAPWAction.actionTextAudioCnt = APWUtil.ToUInt16(actionTextAll, 0);
                             mAPWAction.actionTextPlayType = APWUtil.ToUInt16(actionTextAll, 2);
@@ -305,33 +299,28 @@ namespace SymeTo.APW
                             mAPWAction.actionTextProperty = (APWPageInfo.APWActionTextProperty)APWUtil.ToUInt16(actionTextAll, 8);
                             mAPWAction.actionTextLen = APWUtil.ToUInt32(actionTextAll, 10);
 
-                            byte[] actionText = bufferRaw = ReadBlock(br, mAPWAction.actionTextLen);
+                            byte[] actionText = ReadBlock(br, mAPWAction.actionTextLen);
                             string actionStr = Encoding.Unicode.GetString(actionText);
                             if (actionStr.Length > 1)
                             {
                                 actionStr = actionStr.Remove(0, 1);
                             }
-
-                            bufferRaw = actionText;
-
 
                             mAPWAction.actionTextContent = actionStr;
                         }
                         else if (mAPWAction.actionType == (ushort)APWFile.APWActionType.APWActionTypeExamId
                             || mAPWAction.actionType == (ushort)APWFile.APWActionType.APWActionTypeExamName)
                         {
-                            bufferRaw = br.ReadBytes(4);
-                            byte[] actionTextAll = bufferRaw;
+                            byte[] actionTextAll = br.ReadBytes(4);
                             mAPWAction.actionTextLen = APWUtil.ToUInt32(actionTextAll, 0);
 
-                            byte[] actionText = bufferRaw = ReadBlock(br, mAPWAction.actionTextLen);
+                            byte[] actionText = ReadBlock(br, mAPWAction.actionTextLen);
                             string actionStr = Encoding.Unicode.GetString(actionText);
                             if (actionStr.Length > 1)
                             {
                                 actionStr = actionStr.Remove(0, 1);
                             }
 
-                            bufferRaw = actionText;
                             if (mAPWAction.actionType == (ushort)APWFile.APWActionType.APWActionTypeExamId)
                             {
                                 mAPWAction.actionTextProperty = APWPageInfo.APWActionTextProperty.APWActionTextPropertyNumber;
@@ -341,8 +330,7 @@ namespace SymeTo.APW
                         }
                         else if(mAPWAction.actionType == (ushort)APWFile.APWActionType.APWActionTypeScoreWeight)
                         {
-                            bufferRaw = br.ReadBytes(4);
-                            byte[] actionTextAll = bufferRaw;                            
+                            byte[] actionTextAll = br.ReadBytes(4);
                             mAPWAction.actionTextProperty = APWPageInfo.APWActionTextProperty.APWActionTextPropertyNumber;
 
                             mAPWAction.actionGroupNum = APWUtil.ToUInt16(actionTextAll, 0);
@@ -350,8 +338,7 @@ namespace SymeTo.APW
                         }
                         else if (mAPWAction.actionType == (ushort)APWFile.APWActionType.APWActionTypeText)
                         {
-                            bufferRaw = br.ReadBytes(14);
-                            byte[] actionTextAll = bufferRaw;
+                            byte[] actionTextAll = br.ReadBytes(14);
 
                             mAPWAction.actionGroupNum = APWUtil.ToUInt16(actionTextAll, 0);
                             mAPWAction.actionQuesNum = APWUtil.ToUInt16(actionTextAll, 2);
@@ -360,17 +347,13 @@ namespace SymeTo.APW
                             mAPWAction.actionTextProperty = (APWPageInfo.APWActionTextProperty)APWUtil.ToUInt16(actionTextAll, 8);
                             mAPWAction.actionTextLen = APWUtil.ToUInt32(actionTextAll, 10);
 
-                            byte[] actionText = bufferRaw = ReadBlock(br, mAPWAction.actionTextLen);
+                            byte[] actionText = ReadBlock(br, mAPWAction.actionTextLen);
                             string actionStr = Encoding.Unicode.GetString(actionText);
                             if (actionStr.Length > 1)
                             {
                                 actionStr = actionStr.Remove(0, 1);
                             }
 
-
-                            
-                            bufferRaw = actionText;
-                            
                             mAPWAction.actionTextContent = actionStr;
                         }
 

@@ -86,7 +86,7 @@ namespace SymeTo.LiteDB
         {
             // Field names here must match the keys read in Deserialize exactly; renaming one side
             // breaks reading stored records.
-            BsonDocument bit10 = new BsonDocument(new Dictionary<string, BsonValue>{
+            BsonDocument doc = new BsonDocument(new Dictionary<string, BsonValue>{
                     {"_id", parameter.Id},
                     {"mac", parameter.Mac},
                     {"examID", parameter.ExamID},
@@ -98,7 +98,7 @@ namespace SymeTo.LiteDB
                     {"answers", EntityAnswerCollection.Serialize(parameter.Answers)},
 
             });
-            return bit10;
+            return doc;
         }
 
         /// <summary>

@@ -58,7 +58,7 @@ namespace SymeTo.LiteDB
         /// <returns></returns>
         public static BsonValue Serialize(EntityPenSession parameter)
         {
-            BsonDocument bit10 = new BsonDocument(new Dictionary<string, BsonValue>{
+            BsonDocument doc = new BsonDocument(new Dictionary<string, BsonValue>{
                     {"_id", parameter.Id},
                     {"mac", parameter.Mac},
                     {"page", parameter.Page},
@@ -68,7 +68,7 @@ namespace SymeTo.LiteDB
                     {"strokes", EntityStrokeCollection.Serialize(parameter.Boundary)},
 
             });
-            return bit10;
+            return doc;
         }
 
         /// <summary>

@@ -286,14 +286,14 @@ namespace SymeTo.LiteDB
         {
             // Keys "Page", "Boundary" and "ts" are capitalised differently from the session fields
             // and must match Deserialize.
-            BsonDocument bit10 = new BsonDocument(new Dictionary<string, BsonValue>{
+            BsonDocument doc = new BsonDocument(new Dictionary<string, BsonValue>{
                     {"_id", parameter.Id},
                     {"Page", new BsonValue(parameter.Page)},
                     {"Boundary", EntityPointCollection.Serialize(parameter.Boundary)},
                     {"ts", new BsonValue(parameter.StrokeEndTimestamp)},
 
             });
-            return bit10;
+            return doc;
         }
 
         /// <summary>
