@@ -5,7 +5,7 @@ namespace evvoria
 {
     public static class CRC16
     {
-        const ushort Polynominal = 0x1021;
+        const ushort Polynomial = 0x1021;
         static ushort[] table;
 
         #region constructor
@@ -21,7 +21,7 @@ namespace evvoria
                 {
                     if (((value ^ temp) & 0x8000) != 0)
                     {
-                        value = (ushort)((value << 1) ^ Polynominal);
+                        value = (ushort)((value << 1) ^ Polynomial);
                     }
                     else
                     {

@@ -93,24 +93,24 @@ namespace evvoria
 
             if (DeviceSupport == 1)
             {
-                xKeyIndex[0] = (byte)175;
-                xKeyIndex[1] = (byte)176;
-                xKeyIndex[2] = (byte)177;
-                xKeyIndex[3] = (byte)178;
+                xKeyIndex[0] = 175;
+                xKeyIndex[1] = 176;
+                xKeyIndex[2] = 177;
+                xKeyIndex[3] = 178;
             }
             else if (DeviceSupport == 2)
             {
-                xKeyIndex[0] = (byte)122;
-                xKeyIndex[1] = (byte)123;
-                xKeyIndex[2] = (byte)124;
-                xKeyIndex[3] = (byte)125;
+                xKeyIndex[0] = 122;
+                xKeyIndex[1] = 123;
+                xKeyIndex[2] = 124;
+                xKeyIndex[3] = 125;
             }
             else if (DeviceSupport == 3)
             {
-                xKeyIndex[0] = (byte)159;
-                xKeyIndex[1] = (byte)160;
-                xKeyIndex[2] = (byte)161;
-                xKeyIndex[3] = (byte)162;
+                xKeyIndex[0] = 159;
+                xKeyIndex[1] = 160;
+                xKeyIndex[2] = 161;
+                xKeyIndex[3] = 162;
             }
             else
             {
@@ -123,7 +123,7 @@ namespace evvoria
                 return fData;
             }
 
-            byte[] aKeyPlain = { (byte)0x00, (byte)0x00, (byte)0x00, (byte)0x00 };
+            byte[] aKeyPlain = { 0x00, 0x00, 0x00, 0x00 };
             for (int i = 0; i < key.Length; i++)
             {
                 key[i] = (byte)(aKeyPlain[i] ^ fData[xKeyIndex[i] & 0xFF]);
@@ -132,7 +132,7 @@ namespace evvoria
             int newLength = fData.Length - kAFA207PayLoadOffset + imageHeaderSize;
 
             System.IO.MemoryStream ms = new System.IO.MemoryStream();
-            BinaryWriter1 bw = new BinaryWriter1(ms);
+            BigEndianWriter bw = new BigEndianWriter(ms);
             bw.Write(newLength);
             byte[] newLengthBytes = ms.ToArray();
 
@@ -198,7 +198,6 @@ namespace evvoria
 
 
                         int msglength = payloadLength + 4;
-                        int _index = index;
 
 
 
@@ -207,14 +206,14 @@ namespace evvoria
                         Convert.ToByte(0x17),
                         Convert.ToByte((msglength >> 8) & 0xFF),
                         Convert.ToByte(msglength & 0xFF),
-                        Convert.ToByte((_index >> 8) & 0xFF),
-                        Convert.ToByte(_index & 0xFF),
+                        Convert.ToByte((index >> 8) & 0xFF),
+                        Convert.ToByte(index & 0xFF),
                         Convert.ToByte((payloadLength >> 8) & 0xFF),
                         Convert.ToByte(payloadLength & 0xFF) };
 
 
                         var ms = new System.IO.MemoryStream();
-                        var bw = new BinaryWriter1(ms);
+                        var bw = new BigEndianWriter(ms);
                         bw.Write(pktHead);
                         bw.Write(bytes);
 
@@ -229,7 +228,7 @@ namespace evvoria
 
 
                         var ms1 = new System.IO.MemoryStream();
-                        var bw1 = new BinaryWriter1(ms1);
+                        var bw1 = new BigEndianWriter(ms1);
                         bw1.Write(B0B1);
                         bw1.Write(pktTmp);
                         bw1.Write(checksum);
@@ -245,7 +244,7 @@ namespace evvoria
                     byte[] B1B01 = { 0xFF, 0xFD };
 
                     var ms2 = new System.IO.MemoryStream();
-                    var bw2 = new BinaryWriter1(ms2);
+                    var bw2 = new BigEndianWriter(ms2);
 
                     int payloadLength1 = 0;
 
@@ -273,7 +272,7 @@ namespace evvoria
 
 
                     var ms3 = new System.IO.MemoryStream();
-                    var bw3 = new BinaryWriter1(ms3);
+                    var bw3 = new BigEndianWriter(ms3);
                     bw3.Write(B0B11);
                     bw3.Write(ms2.ToArray());
                     bw3.Write(checksum1);
@@ -333,7 +332,7 @@ namespace evvoria
                     }
                     else if (page < blocks.Count() - 1)
                     {
-                        int curprogress = (int)((float)idxBlock / (float)(blocks.Count()) * 100.0f);
+                        int curprogress = (int)((float)idxBlock / blocks.Count() * 100.0f);
                         idxBlock++;
 
                         if (iDataUpdater != null && prevprogress != curprogress)
@@ -344,28 +343,28 @@ namespace evvoria
             }
             else
             {
-                int emitErrorCode = 0;
+                BLEDataSessionStatus emitErrorCode = 0;
                 int extra = 0;
                 bool shouldDealError = true;
                 if (errCode == 0x46)
                 {
-                    emitErrorCode = 19;
+                    emitErrorCode = BLEDataSessionStatus.StatusWriteOTAPktFormatErr;
                 }
                 else if (errCode == 0x41)
                 {
-                    emitErrorCode = 20;
+                    emitErrorCode = BLEDataSessionStatus.StatusWriteOTANoSpace;
                 }
                 else if (errCode == 0x42)
                 {
-                    emitErrorCode = 21;
+                    emitErrorCode = BLEDataSessionStatus.StatusWriteOTABatLowErr;
                 }
                 else if (errCode == 0x43)
                 {
-                    emitErrorCode = 22;
+                    emitErrorCode = BLEDataSessionStatus.StatusWriteOTAModeErr;
                 }
                 else if (errCode == 0x44)
                 {
-                    emitErrorCode = 13;
+                    emitErrorCode = BLEDataSessionStatus.StatusOTARangeErr;
                 }
                 else if (errCode == 0x45)
                 {
@@ -374,31 +373,31 @@ namespace evvoria
                 }
                 else if (errCode == 0x47)
                 {
-                    emitErrorCode = 15;
+                    emitErrorCode = BLEDataSessionStatus.StatusOTAFileIllegalErr;
                 }
                 else if (errCode == 0x48)
                 {
-                    emitErrorCode = 16;
+                    emitErrorCode = BLEDataSessionStatus.StatusFlashWriteErr;
                 }
                 else
                 {
-                    emitErrorCode = 23;
+                    emitErrorCode = BLEDataSessionStatus.StatusWriteOTAUnknown;
                     extra = errCode;
                 }
                 if (shouldDealError)
                 {
                     reset();
-                    iDataUpdater.reportStatus(lmac, (BLEDataSessionStatus)emitErrorCode, extra);
+                    iDataUpdater.reportStatus(lmac, emitErrorCode, extra);
                 }
             }
         }
 
-        internal class BinaryWriter1
+        internal class BigEndianWriter
         {
 
             private System.IO.Stream _stream;
 
-            internal BinaryWriter1(System.IO.Stream stream)
+            internal BigEndianWriter(System.IO.Stream stream)
             {
                 _stream = stream;
             }

@@ -58,7 +58,6 @@ namespace evvoria
                     Console.WriteLine(macstring + " received close ");
                     return;
                 }
-                bool resent = false;
                 BribeDor.PenCtrl.Instance.AFAP_ConnectionStateChanged(macstring, (int)BribeDor.AF_ConnectionState.Connected, idstr);
                 Console.WriteLine(macstring + " found");
             }
@@ -99,15 +98,15 @@ namespace evvoria
         protected override void OnOpen()
         {
             bClose = false;
-            timerTask = System.Threading.Tasks.Task.Run(() => p());
+            timerTask = System.Threading.Tasks.Task.Run(() => pingLoop());
         }
 
-        private void p()
+        private void pingLoop()
         {
             while (!bClose)
             {
-                bool x = Context.WebSocket.Ping();
-                if (x == false)
+                bool pong = Context.WebSocket.Ping();
+                if (pong == false)
                 {
                     pingFailTimes++;
                     Console.WriteLine(macstring + " ping false " + pingFailTimes);
@@ -166,11 +165,11 @@ namespace evvoria
                     mWebSocketServer.AddWebSocketService<Echo>("/Echo");
                     mWebSocketServer.KeepClean = false;
                     mWebSocketServer.ReuseAddress = true;
-                    mWebSocketServer.Log.Output = (t1, t2) =>
+                    mWebSocketServer.Log.Output = (data, path) =>
                     {
-                        if (t1.Level == LogLevel.Fatal)
+                        if (data.Level == LogLevel.Fatal)
                         {
-                            Console.WriteLine("c_{0} {1}", t1.ToString(), t2);
+                            Console.WriteLine("c_{0} {1}", data.ToString(), path);
                         }
                     };
                     mWebSocketServer.Start();

@@ -119,9 +119,9 @@ namespace BribeDor.Public.ActStructure
             outputStream.Write(BitConverter.GetBytes(this.height), 0, 2);
             outputStream.Write(BitConverter.GetBytes(this.bookNum), 0, 2);
             outputStream.Write(BitConverter.GetBytes(this.flipmode), 0, 4);
-            byte[] size = outputStream.ToArray();
+            byte[] bytes = outputStream.ToArray();
             outputStream.Close();
-            return size;
+            return bytes;
 
         }
     };
@@ -138,9 +138,9 @@ namespace BribeDor.Public.ActStructure
             MemoryStream outputStream = new MemoryStream();
             outputStream.Write(BitConverter.GetBytes(this.offset), 0, 4);
             outputStream.Write(BitConverter.GetBytes(this.count), 0, 4);
-            byte[] size = outputStream.ToArray();
+            byte[] bytes = outputStream.ToArray();
             outputStream.Close();
-            return size;
+            return bytes;
 
         }
     };
