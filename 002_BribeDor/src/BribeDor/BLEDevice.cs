@@ -48,7 +48,7 @@ namespace BribeDor
         public void setState(int state)
         {
             this.state = state;
-            if (this.state == 1)
+            if (this.state == (int)AF_ConnectionState.Connected)
             {
                 // connected
 
@@ -63,7 +63,7 @@ namespace BribeDor
                     Start();
                 }
             }
-            else if (this.state == 2)
+            else if (this.state == (int)AF_ConnectionState.Disconnected)
             {
                 // disconnected
                 whenConnectJobDone = false;
@@ -111,7 +111,7 @@ namespace BribeDor
                         int idx = mEntitySectionCollection.IndexOf(curOfflineSection);
                         if (idx + 1 < mEntitySectionCollection.Count)
                         {
-                            var suc = syncNext(mEntitySectionCollection[idx + 1]);
+                            syncNext(mEntitySectionCollection[idx + 1]);
                         }
                         else
                         {
@@ -124,14 +124,14 @@ namespace BribeDor
 
         public void Start()
         {
-            // One-shot settle timer. fireMyCode runs only after incoming data has been quiet for 2
+            // One-shot settle timer. onSettled runs only after incoming data has been quiet for 2
             // seconds. A timer left from an earlier connect is dropped first.
             timer?.Dispose();
             timer = new System.Threading.Timer(_
-                => fireMyCode());
+                => onSettled());
             restartTimer();
         }
-		private void fireMyCode()
+		private void onSettled()
 		{
             // The timer may already have fired and been disposed.
             if (timer == null) return;
@@ -199,9 +199,8 @@ namespace BribeDor
                         device.sections.Add(new EntitySection(device.onlineOffset, cnt));
                         // Sections ending past the pen's current count are dropped.
                         device.sections.RemoveAll(section => section.endoffset > cnt);
-                        int s = 0; int e = cnt;
                         // First() cannot fail here because a section was added just above.
-                        s = device.sections.First().startoffset; e = device.sections.First().endoffset;
+                        int s = device.sections.First().startoffset; int e = device.sections.First().endoffset;
                         for (var i = 1; i < device.sections.Count; ++i)
                         {
                             EntitySection section = device.sections[i];

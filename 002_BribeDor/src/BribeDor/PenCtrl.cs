@@ -230,12 +230,12 @@ namespace BribeDor
 
                 // Held in a field for the same reason as notifyDataDeleg: the driver keeps the
                 // pointer passed below for as long as it runs.
-                mAFECallbackDelegate = this.MyFunctionCallback1;
-                System.IntPtr ptr6 = Marshal.GetFunctionPointerForDelegate(mAFECallbackDelegate);
+                mAFECallbackDelegate = this.AFECallbackImpl;
+                System.IntPtr afeCallbackPtr = Marshal.GetFunctionPointerForDelegate(mAFECallbackDelegate);
 
                 // The callback pointer is passed as a 64-bit integer rather than an IntPtr, so
                 // this call depends on the signature of _R1 matching that width.
-                AF_SetAFEDelegate(ptr6.ToInt64());
+                AF_SetAFEDelegate(afeCallbackPtr.ToInt64());
 
                 // The free entry point is resolved last, after the callbacks are registered;
                 // AFAP_free checks it for null before calling it.
@@ -295,7 +295,7 @@ namespace BribeDor
 
             foreach (BLEDevice bd in connectedAPDevices.Values)
             {
-                if (bd.state == 1)
+                if (bd.state == (int)AF_ConnectionState.Connected)
                 {
                     connectedMAC.Add(Util.LongMac2String(bd.longmac));
                 }
@@ -379,12 +379,10 @@ namespace BribeDor
         }
 
         //--------------------
-        unsafe void MyFunctionCallback1(ulong macid, int type, byte* ptr, int size)
+        unsafe void AFECallbackImpl(ulong macid, int type, byte* ptr, int size)
         {
             AFE_EVENT_TYPE et = (AFE_EVENT_TYPE)type;
 
-            // The result is not used below; the MAC string is built from macid directly.
-            byte[] bytes = BitConverter.GetBytes(macid).Take(6).Reverse().ToArray();
             string mac = Util.LongMac2String(macid);
 
             switch (et)
@@ -425,7 +423,7 @@ namespace BribeDor
                         {
                             // A device still marked disconnected (state 2) that sends data
                             // triggers a state query to the driver.
-                            if (connectedAPDevices[macid].state == 2)
+                            if (connectedAPDevices[macid].state == (int)AF_ConnectionState.Disconnected)
                             {
                                 AFAP_GetPenState(macid);
                             }
@@ -465,47 +463,45 @@ namespace BribeDor
 
                                     // The battery word is read through a byte copy because the
                                     // high byte carries the charge state and the low byte the
-                                    // level; kerk2 is not used afterwards.
+                                    // level.
                                     byte[] data2 = new byte[sizeof(EvtStruct.AFEGetBattery_)];
                                     Marshal.Copy(intPtrSA, data2, 0, sizeof(EvtStruct.AFEGetBattery_));
 
-                                    UInt16 kerk1 = BitConverter.ToUInt16(data2, 0);
+                                    UInt16 batteryWord = BitConverter.ToUInt16(data2, 0);
 
-                                    EvtStruct.AFEGetBattery_ kerk2 = *(EvtStruct.AFEGetBattery_*)ptr;
-
-                                    int kerkb_pt = 0;
-                                    int kerkb_val = kerk1;
+                                    int chargeStatus = 0;
+                                    int level = batteryWord;
                                     // High byte 0x10 means charging and 0x11 means fully charged.
                                     // For example, 0x1050 gives status 1 with level 0x50 (80), and
                                     // 0x7fff is also reported as charging.
-                                    if ((kerk1 & 0xFF00) == 0x1000)
+                                    if ((batteryWord & 0xFF00) == 0x1000)
                                     {
-                                        kerkb_pt = 1;
-                                        kerkb_val = kerk1 & 0xff;
+                                        chargeStatus = 1;
+                                        level = batteryWord & 0xff;
                                     }
-                                    else if ((kerk1 & 0xFF00) == 0x1100)
+                                    else if ((batteryWord & 0xFF00) == 0x1100)
                                     {
-                                        kerkb_pt = 2;
-                                        kerkb_val = kerk1 & 0xff;
+                                        chargeStatus = 2;
+                                        level = batteryWord & 0xff;
                                     }
-                                    else if (kerk1 == 0x7fff)
+                                    else if (batteryWord == 0x7fff)
                                     {
-                                        kerkb_pt = 1;
+                                        chargeStatus = 1;
                                     }
 
                                     // This label is computed but not passed on; only status and
                                     // val reach the host.
-                                    string sKerkCharge = "";
-                                    if (kerkb_pt == 1) sKerkCharge = "充電中";   //charging
-                                    else if (kerkb_pt == 2) sKerkCharge = "已充飽"; //charged
+                                    string sCharge = "";
+                                    if (chargeStatus == 1) sCharge = "充電中";   //charging
+                                    else if (chargeStatus == 2) sCharge = "已充飽"; //charged
 
                                     // The level is always taken from the low byte, whatever branch
                                     // ran above, so for 0x7fff the reported value is 0xff.
-                                    kerkb_val = kerk1 & 0xff;
+                                    level = batteryWord & 0xff;
 
                                     EvtStruct.AFEGetBattery_ e_ = new EvtStruct.AFEGetBattery_();
-                                    e_.val = (byte)kerkb_val;
-                                    e_.status = (byte)kerkb_pt;
+                                    e_.val = (byte)level;
+                                    e_.status = (byte)chargeStatus;
 
                                     iPenMsg.OnReceivedMessage(mac, et, e_);
                                 }
@@ -582,27 +578,27 @@ namespace BribeDor
                                     // unknown letter becomes 8.
                                     if (result == 'T')
                                     {
-                                        e_.result = 17;
+                                        e_.result = (byte)AFOTAUpdaterStatus.WokringModeChanged;
                                     }
                                     else if (result == 'F')
                                     {
-                                        e_.result = 9;
+                                        e_.result = (byte)AFOTAUpdaterStatus.StatusPktFormatErr;
                                     }
                                     else if (result == 'A')
                                     {
-                                        e_.result = 10;
+                                        e_.result = (byte)AFOTAUpdaterStatus.StatusNoSpace;
                                     }
                                     else if (result == 'B')
                                     {
-                                        e_.result = 11;
+                                        e_.result = (byte)AFOTAUpdaterStatus.StatusBatLowErr;
                                     }
                                     else if (result == 'C')
                                     {
-                                        e_.result = 12;
+                                        e_.result = (byte)AFOTAUpdaterStatus.StatusErrorModeErr;
                                     }
                                     else
                                     {
-                                        e_.result = 8;
+                                        e_.result = (byte)AFOTAUpdaterStatus.StatusUnknown;
                                     }
 
                                     iPenMsg.OnReceivedMessage(mac, et, e_);
@@ -654,31 +650,31 @@ namespace BribeDor
                                         }
                                         else if (res == 'F')
                                         {
-                                            e_.res = 9;
+                                            e_.res = (byte)AFOTAUpdaterStatus.StatusPktFormatErr;
                                         }
                                         else if (res == 'A')
                                         {
-                                            e_.res = 10;
+                                            e_.res = (byte)AFOTAUpdaterStatus.StatusNoSpace;
                                         }
                                         else if (res == 'B')
                                         {
-                                            e_.res = 11;
+                                            e_.res = (byte)AFOTAUpdaterStatus.StatusBatLowErr;
                                         }
                                         else if (res == 'C')
                                         {
-                                            e_.res = 27;
+                                            e_.res = (byte)AFOTAUpdaterStatus.StatusUpdateFWModeErr;
                                         }
                                         else if (res == 'D')
                                         {
-                                            e_.res = 28;
+                                            e_.res = (byte)AFOTAUpdaterStatus.StatusUpdateFWOTARangeErr;
                                         }
                                         else if (res == 'G')
                                         {
-                                            e_.res = 29;
+                                            e_.res = (byte)AFOTAUpdaterStatus.StatusUpdateFWOTAFileIllegalErr;
                                         }
                                         else
                                         {
-                                            e_.res = 8;
+                                            e_.res = (byte)AFOTAUpdaterStatus.StatusUnknown;
                                         }
 
                                         DataUpdater updater = connectedAPDevices[macid].dataUpdater;
@@ -723,7 +719,7 @@ namespace BribeDor
                             phaseConnect = InternalConnectStatus.InternalConnectStatusReady;
                             // The handshake finishes by raising the same connected state change
                             // that a direct pen-connected event produces.
-                            _ConnectionStateChanged(macid, 1, "");
+                            _ConnectionStateChanged(macid, (int)AF_ConnectionState.Connected, "");
                         }
                     }
                     break;
@@ -733,11 +729,11 @@ namespace BribeDor
                     break;
 
                 case AFE_EVENT_TYPE.AFE_PenConnected:
-                    _ConnectionStateChanged(macid, 1, "");
+                    _ConnectionStateChanged(macid, (int)AF_ConnectionState.Connected, "");
                     break;
 
                 case AFE_EVENT_TYPE.AFE_PenDisConnected:
-                    _ConnectionStateChanged(macid, 2, "");
+                    _ConnectionStateChanged(macid, (int)AF_ConnectionState.Disconnected, "");
                     break;
 
                 case AFE_EVENT_TYPE.AFE_APInit:
@@ -809,7 +805,7 @@ namespace BribeDor
             for (int i = 1; i < papersizes.Count; ++i)
             {
                 byte[] papersizebytes = papersizes[i].getBytes();
-                bytes = bytes.Concat(papersizebytes).ToList().ToArray();
+                bytes = bytes.Concat(papersizebytes).ToArray();
             }
             IntPtr param2 = Marshal.AllocCoTaskMem(bytes.Length);
             Marshal.Copy(bytes, 0, param2, bytes.Length);
@@ -831,7 +827,7 @@ namespace BribeDor
             AFPaperSize a0 = new AFPaperSize(1, 300, 1000, 4961, 1);
             AFPaperSize b0 = new AFPaperSize(301, 600, 4961, 7040, 2);
 
-            byte[] bytes = a0.getBytes().Concat(b0.getBytes()).ToList().ToArray();
+            byte[] bytes = a0.getBytes().Concat(b0.getBytes()).ToArray();
 
             IntPtr param2 = Marshal.AllocCoTaskMem(bytes.Length);
             Marshal.Copy(bytes, 0, param2, bytes.Length);
@@ -882,8 +878,6 @@ namespace BribeDor
             // command itself goes to device id 0. With no pen known the method returns false.
             foreach(var key in connectedAPDevices.Keys)
             {
-                BLEDevice bledevice = connectedAPDevices[key];
-
                 IntPtr intptrmac = Marshal.AllocCoTaskMem(defaultmac.Length);
                 Marshal.Copy(defaultmac, 0, intptrmac, defaultmac.Length);
                 int ret = AF_DoAction(0, (int)cmd, IntPtr.Zero, 0);
@@ -969,7 +963,7 @@ namespace BribeDor
         {
             if (bInitDone)
             {
-                if (status == 1)
+                if (status == (int)AF_ConnectionState.Connected)
                 {
                     // A device entry is created on first connect and kept afterwards, so a
                     // reconnect reuses the same updater and offline state.
@@ -980,7 +974,7 @@ namespace BribeDor
                         connectedAPDevices.TryAdd(id, device);
                     }
 
-                    connectedAPDevices[id].setState(1);
+                    connectedAPDevices[id].setState((int)AF_ConnectionState.Connected);
 
                     // Any connect forces the shared handshake phase to Ready, so events from every
                     // pen are passed to the host from then on.
@@ -1003,14 +997,14 @@ namespace BribeDor
                     connectedAPDevices[id].wifiSessionId = sessionId;
 
                 }
-                else if (status == 2)
+                else if (status == (int)AF_ConnectionState.Disconnected)
                 {
                     // A disconnect is applied only when its session id matches the current one, so
                     // a late disconnect from an older session cannot drop a newer connection.
                     if (connectedAPDevices.ContainsKey(id) && connectedAPDevices[id].wifiSessionId.Equals(sessionId))
                     {
                         connectedAPDevices[id].wifiSessionId = "";
-                        connectedAPDevices[id].setState(2);
+                        connectedAPDevices[id].setState((int)AF_ConnectionState.Disconnected);
                         try
                         {
                             iPortMsg?.OnReceivedPortMessage(Util.LongMac2String(id), AFPortMsgType.PEN_DISCONNECTED, null);
@@ -1025,7 +1019,7 @@ namespace BribeDor
                 // calls must not run at the same time from several threads.
                 if (bWifiClient)
                 {
-                    if (status == 1)
+                    if (status == (int)AF_ConnectionState.Connected)
                     {
                         if (!wificonnectedpens.ContainsKey(id))
                         {
@@ -1034,7 +1028,7 @@ namespace BribeDor
                             wscli.connect();
                         }
                     }
-                    else if (status == 2)
+                    else if (status == (int)AF_ConnectionState.Disconnected)
                     {
                         if (wificonnectedpens.ContainsKey(id))
                         {
@@ -1056,7 +1050,7 @@ namespace BribeDor
             obj.Add(new JProperty("macaddr", macaddress));
             obj.Add(new JProperty("name", name));
             obj.Add(new JProperty("maclong", addrlong));
-            iPortMsg.OnReceivedPortMessage(Util.LongMac2String(addrlong), AFPortMsgType.FIND_DEVICE, (String)obj.ToString());
+            iPortMsg.OnReceivedPortMessage(Util.LongMac2String(addrlong), AFPortMsgType.FIND_DEVICE, obj.ToString());
         }
 
         unsafe public bool AF_getDeviceName()
@@ -1110,10 +1104,10 @@ namespace BribeDor
 
         public bool AF_getDots(uint Offset, uint count)
         {
-            AFAGetDots foo = new AFAGetDots();
-            foo.offset = Offset;
-            foo.count = count;
-            byte[] bytes = foo.getBytes();
+            AFAGetDots getDots = new AFAGetDots();
+            getDots.offset = Offset;
+            getDots.count = count;
+            byte[] bytes = getDots.getBytes();
 
             IntPtr param2 = Marshal.AllocCoTaskMem(bytes.Length);
             Marshal.Copy(bytes, 0, param2, bytes.Length);
@@ -1275,10 +1269,10 @@ namespace BribeDor
         {
             UInt64 maclong = _Util.StringMac2Long(mac);
            
-            AFAGetDots foo = new AFAGetDots();
-            foo.offset = offset;
-            foo.count = count;
-            byte[] bytes = foo.getBytes();
+            AFAGetDots getDots = new AFAGetDots();
+            getDots.offset = offset;
+            getDots.count = count;
+            byte[] bytes = getDots.getBytes();
 
             IntPtr param2 = Marshal.AllocCoTaskMem(bytes.Length);
             Marshal.Copy(bytes, 0, param2, bytes.Length);
@@ -1295,11 +1289,11 @@ namespace BribeDor
             Interlocked.Exchange(ref total_received, 0);
             // The timer is created without a schedule; restartTimer sets it to fire every 100 ms.
             // The counter is called per second, but it counts bytes per 100 ms window.
-            timer = new System.Threading.Timer(_ => fireMyCode());
+            timer = new System.Threading.Timer(_ => printReceiveRate());
             restartTimer();
         }
 
-        void fireMyCode()
+        void printReceiveRate()
         {
             int persec = received_persec;
             // The value is read before it is reset, so bytes added between the two steps are lost
@@ -1422,15 +1416,15 @@ namespace BribeDor
             UInt64 maclong = _Util.StringMac2Long(mac);
             if (mode == 1)
             {
-                AF_APDoState(maclong, 4, IntPtr.Zero);
+                AF_APDoState(maclong, (int)AFASetWorkingMode.WorkingMode.Normal, IntPtr.Zero);
             }
             else if ( mode == 2 )
             {
-                AF_APDoState(maclong, 3, IntPtr.Zero);
+                AF_APDoState(maclong, (int)AFASetWorkingMode.WorkingMode.Calib, IntPtr.Zero);
             }
             else if (mode == 3)
             {
-                AF_APDoState(maclong, 5, IntPtr.Zero);
+                AF_APDoState(maclong, (int)AFASetWorkingMode.WorkingMode.StartCalib, IntPtr.Zero);
             }
             else if ( mode == 4 )
             {
