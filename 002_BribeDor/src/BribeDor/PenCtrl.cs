@@ -244,12 +244,7 @@ namespace BribeDor
                 p12, typeof(BribeDorUtil._R12));
             }
 
-            if (!bWifiMode)
-                AF_APInit();
-            else
-            {
-                AF_APInit();
-            }
+            AF_APInit();
 
             // Loaded after the native driver is initialised and before bInitDone is set, so the
             // device settings are in place once callers see the controller as ready.
@@ -1341,7 +1336,7 @@ namespace BribeDor
             Marshal.FreeHGlobal(lpsrc);
             Marshal.FreeHGlobal(lpsrc2);
 
-            if (sw != null) sw?.WriteLine(Util.ByteArrayToString(mac));
+            sw?.WriteLine(Util.ByteArrayToString(mac));
 
             // The MAC bytes are turned back into the string form so the lookup uses the same key
             // as the connect path.

@@ -174,9 +174,6 @@ namespace evvoria
                     };
                     mWebSocketServer.Start();
 
-                    if (mWebSocketServer.IsListening)
-                    {
-                    }
                     Console.WriteLine("start server port" + port);
                 });
             }
